@@ -1,0 +1,7 @@
+/*
+ * Load states of the address book: empty, loading, ready, failed.
+ */
+namespace BrateLin.Kontakte
+{
+    public enum KontaktbuchZustand { Leer, Laedt, Bereit, Fehler }
+}

@@ -53,6 +53,31 @@ public sealed class SipEngine : ISipEngine
         }
     }
 
+    /// <summary>
+    /// Registers this instance for the static callback before tsip_init, so events of the start
+    /// itself find it; a missing library is LibraryMissing.
+    /// </summary>
+    public unsafe void Start(string userAgent, int logLevel = 3)
+    {
+        if (IsRunning) throw new SipEngineException(-2, "tsip_init");
+        using var u = new Utf8Buffer();
+        var cfg = new NativeMethods.Config { UserAgent = u.Add(userAgent), LogLevel = logLevel };
+        s_current = this;
+        int rc;
+        try { rc = NativeMethods.Init(&cfg, &EventCallback); }
+        catch (DllNotFoundException e)
+        {
+            s_current = null;
+            throw new SipEngineException(SipEngineException.LibraryMissing, "tsip_init", e.Message);
+        }
+        if (rc != NativeMethods.Ok)
+        {
+            s_current = null;
+            throw new SipEngineException(rc, "tsip_init");
+        }
+        IsRunning = true;
+    }
+
     public void Shutdown()
     {
         // Returns early when not running, so repeated Shutdown or Dispose calls reach the native

@@ -10,8 +10,8 @@ namespace BrateLin.Abstractions
         /// </summary>
         string? Read(string name);
         /// <summary>
-        /// Saves the JSON text under the name that Read later takes.
+        /// Saves the JSON text under the name that Read later takes; null removes the snapshot.
         /// </summary>
-        void Write(string name, string json);
+        void Write(string name, string? json);
     }
 }

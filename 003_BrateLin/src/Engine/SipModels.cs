@@ -17,7 +17,7 @@ public sealed record AudioDevice(int Id, string Name, string Driver, int InputCo
 
 /// <summary>Fehler einer Operation gegen den nativen SIP-Kern.
 /// -100 bedeutet, dass die Kernladedatei (evvinia_sip.dll) nicht gefunden werden konnte.</summary>
-public sealed class SipEngineException(int code, string operation, string detail)
+public sealed class SipEngineException(int code, string operation, string detail = "")
     : Exception($"{operation} schlug fehl (Code {code}, {Describe(code)}): {detail}")
 {
     public const int LibraryMissing = -100;

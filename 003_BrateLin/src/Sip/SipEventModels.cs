@@ -110,3 +110,30 @@ public sealed record DtmfEvent : SipEvent
     /// </summary>
     public string Digit { get; init; } = "";
 }
+
+public sealed record EngineStateEvent : SipEvent
+{
+    public string State { get; init; } = "";
+}
+
+/// <summary>
+/// A log line of the engine; lower levels are more severe.
+/// </summary>
+public sealed record LogEvent : SipEvent
+{
+    public int Level { get; init; }
+    public string Msg { get; init; } = "";
+}
+
+public sealed record ErrorEvent : SipEvent
+{
+    public string Title { get; init; } = "";
+    public int Status { get; init; }
+    public string Reason { get; init; } = "";
+}
+
+public sealed record IpChangeEvent : SipEvent
+{
+    public bool Done { get; init; }
+    public int Status { get; init; }
+}

@@ -1,5 +1,5 @@
 /*
- * Holds the realtime change kinds and the categories a TelefonKi error falls into.
+ * Holds the realtime change kinds.
  */
 namespace BrateLin.TelefonKi
 {
@@ -10,5 +10,4 @@ namespace BrateLin.TelefonKi
         Update,
         Delete,
     }
-    public enum TelefonKiErrorKind { Network, Auth, SessionExpired, Server }
 }

@@ -11,7 +11,7 @@
  */
 using System.Text.Json;
 using BrateLin.Abstractions;
-using SoftphoneProvisioning = BrateLin.Telefonki.Models.Softphone;
+using SoftphoneProvisioning = BrateLin.TelefonKi.SoftphoneProvisioning;
 using BrateLin.Sip;
 
 namespace BrateLin.TelefonKi;
@@ -614,7 +614,7 @@ public sealed class TelefonKiAccount
         }
     }
 
-    public async Task<T> SelectAsync<T>(string table, IEnumerable<KeyValuePair<string, string>> query, CancellationToken ct = default)
+    public async Task<T> SelectAsync<T>(string table, Dictionary<string, string?> query, CancellationToken ct = default)
     {
         // Same renew-and-retry-once pattern as RpcAsync, applied to table queries.
         var session = await CurrentSessionAsync().ConfigureAwait(true);

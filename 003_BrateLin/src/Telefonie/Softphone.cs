@@ -376,7 +376,7 @@ public sealed class Softphone
             // again as a fallback.
             AddLog("Netzwechsel: Neuverbindung fehlgeschlagen (" + e.Message + "), registriere neu");
             if (_accId is { } id)
-                TryEngine(() => _engine.SetRegistration(id, active: true));
+                TryEngine(() => _engine.SetRegistration(id, renew: true));
         }
     }
 
@@ -419,7 +419,7 @@ public sealed class Softphone
         }
         else if (_accId is { } accId && Settings.IsComplete)
         {
-            TryEngine(() => _engine.SetRegistration(accId, active: true));
+            TryEngine(() => _engine.SetRegistration(accId, renew: true));
         }
         Notify();
     }

@@ -1,0 +1,174 @@
+// Jobs 2-4 and 8-12 of the core against the telefon.ki stand-in, with a recording engine.
+using BrateLin.Sip;
+using BrateLin.Telefonie;
+using BrateLin.TelefonKi;
+using BrateLin.Update;
+using Xunit;
+
+namespace BrateLin.Tests;
+
+public class AccountJobTests
+{
+    [Fact]
+    public async Task PasswordSignInProvisionsAndRegisters()
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        var engine = new FakeEngine();
+        var p = new Phone(cloud, engine);
+        p.Softphone.Start();
+        SipSettings? received = null;
+        p.Account.SipSettingsReceived += s => received = s;
+
+        await p.Account.SignInAsync(" anna@example.org ", CloudHost.AnnaPasswort);
+
+        Assert.IsType<AccountPhase.Ready>(p.Account.Phase);
+        Assert.Equal(new SipSettings { Domain = "127.0.0.1", Proxy = "127.0.0.1:5070", User = "21", Password = "sip-21-geheim", Transport = SipTransport.Udp, Source = SipSettingsSource.TelefonKi }, received);
+        Assert.Equal(received, p.Softphone.Settings);
+        Assert.Contains("add sip:21@127.0.0.1", engine.Calls);
+        Assert.Equal("21", p.Account.Nebenstelle?.Nummer);
+        Assert.Equal(RegistrationState.RegisteringState, p.Softphone.Registration);
+
+        await p.Account.SignInAsync(CloudHost.Anna, "falsch");
+        Assert.Equal("E-Mail oder Passwort ist falsch.", p.Account.SignInError);
+    }
+
+    [Theory]
+    [InlineData("freigeben", null)]
+    [InlineData("ablehnen", "Die Anmeldung wurde im telefon.ki-Dashboard abgelehnt.")]
+    [InlineData("abbrechen", null)]
+    [InlineData("ablaufen", "Der Kopplungscode ist abgelaufen - bitte im Dashboard einen neuen erzeugen.")]
+    public async Task PairingCodeSignIn(string entscheidung, string? fehler)
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        var p = new Phone(cloud, new FakeEngine());
+        var code = (string)(await cloud.Dashboard("kopplung", new { email = CloudHost.Anna, gueltig_s = entscheidung == "ablaufen" ? 2 : 300 }))["code"]!;
+
+        var anmeldung = p.Account.SignInWithCodeAsync(code.ToLowerInvariant());
+        await Phone.Eventually(() => p.Account.Phase is AccountPhase.WartetAufFreigabe);
+        if (entscheidung == "abbrechen") p.Account.KopplungAbbrechen();
+        else if (entscheidung != "ablaufen") await cloud.Dashboard("kopplung/" + entscheidung, new { code });
+        await anmeldung;
+
+        Assert.Equal(entscheidung == "freigeben", p.Account.IsSignedIn);
+        Assert.Equal(fehler, p.Account.SignInError);
+        if (p.Account.IsSignedIn) Assert.Equal("21", p.Softphone.Settings.User);
+        else Assert.IsType<AccountPhase.SignedOut>(p.Account.Phase);
+    }
+
+    [Theory]
+    [InlineData("max_geraete", "Geraetelimit erreicht - bitte im Dashboard ein altes Geraet abmelden.", false)]
+    [InlineData("ohne_nebenstelle", "Fuer deinen Benutzer ist keine Nebenstelle eingerichtet - bitte im telefon.ki-Dashboard anlegen lassen.", true)]
+    [InlineData("gesperrt", "Deine Nebenstelle ist gesperrt - bitte im telefon.ki-Dashboard entsperren lassen.", true)]
+    [InlineData("modul_aus", "Softphone ist fuer dieses Konto nicht freigeschaltet.", true)]
+    public async Task BlockedAccountsGiveTheirReason(string sperre, string grund, bool widerrufen)
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        await cloud.Dashboard("konto", sperre switch
+        {
+            "max_geraete" => new { email = CloudHost.Anna, max_geraete = 0 },
+            "ohne_nebenstelle" => new { email = CloudHost.Anna, ohne_nebenstelle = true },
+            "gesperrt" => (object)new { email = CloudHost.Anna, gesperrt = true },
+            _ => new { email = CloudHost.Anna, modul_aktiv = false },
+        });
+        var p = new Phone(cloud, new FakeEngine());
+        var revoked = false;
+        p.Account.SipRevoked += () => revoked = true;
+
+        await p.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
+
+        Assert.Equal(new AccountPhase.Blocked(grund), p.Account.Phase);
+        Assert.Equal(widerrufen, revoked);
+        Assert.False(p.Softphone.Settings.IsComplete);
+    }
+
+    [Fact]
+    public async Task ExpiredSessionIsRenewedAndContactsAreCachedPerUser()
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        var p = new Phone(cloud, new FakeEngine());
+        await p.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
+        var alt = p.Account.Session!.AccessToken;
+        await cloud.Dashboard("sitzung-ablaufen", new { email = CloudHost.Anna });
+
+        await p.Kontakte.AktualisierenAsync();
+
+        Assert.NotEqual(alt, p.Account.Session!.AccessToken);
+        Assert.Equal(["Bernd Anrufer", "Werbung AG", "Carla Zeller"], p.Kontakte.Kontakte.Select(k => k.Anzeigename));
+        Assert.Equal("Bernd Anrufer", p.Kontakte.Name("sip:22@127.0.0.1"));
+        Assert.Equal("Bernd Anrufer", p.Kontakte.Name("+49 211 555022"));
+        Assert.Equal(["Carla Zeller"], p.Kontakte.Suche("zell").Select(k => k.Anzeigename));
+
+        // A new start with the same stores shows the cached book before any load.
+        var neu = new Phone(cloud, new FakeEngine(), p.Cache, p.Secure);
+        Assert.Equal(3, neu.Kontakte.Kontakte.Count);
+        Assert.False(neu.Kontakte.IstVeraltet);
+    }
+
+    [Fact]
+    public async Task DialJobIsPushedClaimedCalledAndReported()
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        var engines = new[] { new FakeEngine(), new FakeEngine() };
+        var phones = engines.Select(e => new Phone(cloud, e)).ToArray();
+        foreach (var (p, e) in phones.Zip(engines))
+        {
+            p.Softphone.Start();
+            await p.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
+            e.Raise(new RegStateEvent { Active = true, StatusCode = 200, Uri = "sip:21@127.0.0.1" });
+            await Phone.Eventually(() => p.Waehlauftraege.RealtimeState == TelefonKiRealtime.State.Subscribed);
+        }
+
+        var job = await cloud.Dashboard("waehlauftrag", new { email = CloudHost.Anna, ziel_nummer = "0211 555-022", anzeigename = "Bernd", quelle = "CRM" });
+        var id = (string)job["id"]!;
+        var p0 = phones[0];
+        await Phone.Eventually(async () => ((await p0.Account.SelectAsync<List<WaehlauftragZeile>>("telefonie_waehlauftraege",
+            new() { ["id"] = "eq." + id })).Single().Status == "gestartet"));
+
+        var anrufe = engines.SelectMany(e => e.Calls).Where(c => c.StartsWith("call ")).ToList();
+        Assert.Equal($"call sip:0211555022@127.0.0.1 X-Evvinia-Waehlauftrag: {id}", Assert.Single(anrufe));
+        var verlierer = phones.Single(p => !p.Softphone.Calls.Any());
+        Assert.Contains(verlierer.Softphone.Log, l => l.Contains("anderes Geraet bzw. beansprucht"));
+    }
+
+    sealed record WaehlauftragZeile(string Id, string Status);
+
+    [Fact]
+    public async Task SignOutRevokesDeviceSipAndCallList()
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        var p = new Phone(cloud, new FakeEngine());
+        p.Softphone.Start();
+        await p.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
+        p.Anrufliste.Eintragen(AnrufArt.Ausgehend, new ActiveCall { RemoteUri = "sip:22@127.0.0.1" });
+        var revoked = false;
+        p.Account.SipRevoked += () => revoked = true;
+
+        await p.Account.SignOutAsync();
+
+        Assert.True(revoked);
+        Assert.False(p.Softphone.Settings.IsComplete);
+        Assert.Empty(p.Anrufliste.Eintraege);
+        Assert.Empty(p.Kontakte.Kontakte);
+        var konto = await cloud.Dashboard("konto", new { email = CloudHost.Anna });
+        Assert.Empty(konto["geraete"]!.AsArray());
+        Assert.IsType<AccountPhase.SignedOut>(p.Account.Phase);
+    }
+
+    [Theory]
+    [InlineData("", UpdateStage.Bereit)]
+    [InlineData("?falscher_hash=1", UpdateStage.Fehler)]
+    public async Task UpdateIsDownloadedAndHashChecked(string query, UpdateStage stage)
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        using var http = await cloud.HttpsClientAsync();
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var flow = new UpdateFlow(new UpdateChecker(http, cloud.HttpsUrl + "/updates/manifest.json" + query, "1.0.0"), dir);
+
+        await flow.PruefenAsync(force: true);
+
+        Assert.Equal(stage, flow.Stage);
+        Assert.Equal("9.9.9", flow.Manifest?.Version);
+        Assert.Equal(stage == UpdateStage.Bereit, File.Exists(Path.Combine(dir, "BrateLinSetup-9.9.9.exe")));
+        Assert.Equal(stage == UpdateStage.Fehler ? "Pruefsumme des Installers stimmt nicht - Download verworfen." : null, flow.Fehler);
+    }
+}

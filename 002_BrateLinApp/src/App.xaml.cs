@@ -58,6 +58,11 @@ public partial class App : Microsoft.UI.Xaml.Application
         // AppServices.HandleToast raises ShowRequested, so toast actions bring this window
         // forward.
         services.ShowRequested += window.BringToFront;
+        // Ein aktiv gewordenes Fenster uebernimmt wartende Waehlauftraege.
+        window.Activated += (_, e) =>
+        {
+            if (e.WindowActivationState != WindowActivationState.Deactivated) services.Phone.Waehlauftraege.AktivGeworden();
+        };
 
         // Folgestarts der einzigen Instanz laufen hierher (18996)
         AppInstance.GetCurrent().Activated += (_, e)

@@ -153,7 +153,7 @@ sealed class AppServices : IDisposable
         Ringtone = new RingtonePlayer();
         Phone = new Telefonie.Softphone(Engine, new SipSettingsStore(Secure, Settings),
             Account, waehlauftraege, Notifier, Ringtone, Device,
-            kontaktbuch: Kontakte, anrufliste: Anrufliste);
+            kontakte: Kontakte, anrufliste: Anrufliste);
         // Assigned after Phone exists, because Kontakte has to be created first and passed into
         // the Softphone.
         Kontakte.Log = Phone.AddLog;
@@ -171,6 +171,7 @@ sealed class AppServices : IDisposable
 
         // Toastaktionen laufen ueber den UI-Thread
         Notifier.Invoked += args => Dispatch(() => HandleToast(args));
+        Phone.IncomingRinging += call => Notifier.IncomingCall(call.Id, call.DisplayName, call.Handle);
 
         // Created here but only started in Start.
         _updateTimer = dispatcher.CreateTimer();

@@ -77,7 +77,7 @@ namespace BrateLin.App
                 // Makes awaits in the UI code resume on this thread's dispatcher queue.
                 SynchronizationContext.SetSynchronizationContext(
                     new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-                _ = new App();
+                new App();
             });
 
             // Application.Start returns only after the UI shuts down.

@@ -70,7 +70,7 @@ internal sealed partial class DialView : UserControl
     /// These getters read through to the services on every access, so they always use the instances
     /// the services currently hold.
     /// </summary>
-    private Softphone.Telefonie.Softphone Phone => _services.Phone;
+    private Telefonie.Softphone Phone => _services.Phone;
     private TelefonKiAccount Account => _services.Account;
 
     /// <summary>Ob ein neuer Anruf beginnen darf: registriert und noch kein Gespraech aktiv.</summary>

@@ -2,7 +2,6 @@
  * Builds display rows for a contact's phone numbers, choosing a label and a display text with
  * fallbacks, and a group of contact entries under one letter that is itself a list.
  */
-using BrateLin.App.ViewModels;
 using BrateLin.Kontakte;
 
 namespace BrateLin.App.Views;

@@ -51,7 +51,7 @@ internal sealed partial class LoginView : UserControl
             if (Account.Phase.IsBusy)
                 return;
             if (PasswordExpander.IsExpanded)
-                (EmailBox.Text.Length == 0 ? EmailBox : PasswordBox).Focus(FocusState.Programmatic);
+                (EmailBox.Text.Length == 0 ? (Control)EmailBox : PasswordBox).Focus(FocusState.Programmatic);
             else
                 CodeBox.Focus(FocusState.Programmatic);
         };

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using BrateLin.App.Platform;
-using BrateLin.Direktwahl;
 using BrateLin.TelefonKi;
 using BrateLin.Telefonie;
 using BrateLin.Update;
@@ -144,7 +143,7 @@ internal sealed partial class SettingsView : UserControl
     /// on later renders.
     /// </summary>
     private void Reprovision_Click(object sender, RoutedEventArgs e)
-        => Account.ProvisionAsync("manuell");
+        => _ = Account.ProvisionAsync("manuell", CancellationToken.None);
 
     private async void SignOut_Click(object sender, RoutedEventArgs e)
     {
@@ -224,14 +223,14 @@ internal sealed partial class SettingsView : UserControl
             ? "In diesem Build nicht konfiguriert"
             : flow.Stage switch
             {
-                UpdateStage.Pruefung => "Version " + flow.Manifest?.Version + " wird geladen ...",
-                UpdateStage.BereitZurInstallation => "Version " + flow.Manifest?.Version + " bereit zur Installation",
-                UpdateStage.Fehlgeschlagen => "Fehlgeschlagen: " + flow.Fehler,
+                UpdateStage.LaedtHerunter => "Version " + flow.Manifest?.Version + " wird geladen ...",
+                UpdateStage.Bereit => "Version " + flow.Manifest?.Version + " bereit zur Installation",
+                UpdateStage.Fehler => "Fehlgeschlagen: " + flow.Fehler,
                 _ => _services.Updates.LastError is { } err ? "Pruefung fehlgeschlagen: " + err : "Aktuell",
             };
-        // The button stays disabled while a download is in the `Pruefung` stage, so checks cannot
+        // The button stays disabled while a download is in the `LaedtHerunter` stage, so checks cannot
         // overlap.
-        CheckUpdateButton.IsEnabled = _services.Updates.IsEnabled && flow.Stage != UpdateStage.Pruefung;
+        CheckUpdateButton.IsEnabled = _services.Updates.IsEnabled && flow.Stage != UpdateStage.LaedtHerunter;
     }
 
     private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
@@ -243,14 +242,14 @@ internal sealed partial class SettingsView : UserControl
         }
 
         // Disabled before the await to block a second click; `RenderUpdate` enables it again
-        // unless the stage is now `Pruefung`.
+        // unless the stage is now `LaedtHerunter`.
         CheckUpdateButton.IsEnabled = false;
-        await _services.CheckUpdatesAsync(manual: true);
+        await _services.CheckUpdatesAsync(force: true);
         RenderUpdate();
         var flow = _services.Updates.Flow;
         // When an update is loading or ready to install, the window goes back instead of showing a
         // dialog.
-        if (flow.Stage is UpdateStage.Pruefung or UpdateStage.BereitZurInstallation)
+        if (flow.Stage is UpdateStage.LaedtHerunter or UpdateStage.Bereit)
         {
             _window.Back();
         }
@@ -260,7 +259,7 @@ internal sealed partial class SettingsView : UserControl
             // neither applies the current version is confirmed.
             var text = flow.Stage switch
             {
-                UpdateStage.Fehlgeschlagen => "Update fehlgeschlagen: " + flow.Fehler,
+                UpdateStage.Fehler => "Update fehlgeschlagen: " + flow.Fehler,
                 _ => _services.Updates.LastError is { } err
                     ? "Update-Pruefung fehlgeschlagen: " + err
                     : $"Version {_services.Device.AppVersion} ist aktuell.",

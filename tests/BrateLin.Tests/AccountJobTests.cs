@@ -127,7 +127,7 @@ public class AccountJobTests
         var anrufe = engines.SelectMany(e => e.Calls).Where(c => c.StartsWith("call ")).ToList();
         Assert.Equal($"call sip:0211555022@127.0.0.1 X-Evvinia-Waehlauftrag: {id}", Assert.Single(anrufe));
         var verlierer = phones.Single(p => !p.Softphone.Calls.Any());
-        Assert.Contains(verlierer.Softphone.Log, l => l.Contains("anderes Geraet bzw. beansprucht"));
+        Assert.Contains(verlierer.Softphone.Log, l => l.Contains("Waehlauftrag (Realtime): anderes Geraet bzw. "));
     }
 
     sealed record WaehlauftragZeile(string Id, string Status);

@@ -32,6 +32,22 @@ public class AccountJobTests
         Assert.Equal("E-Mail oder Passwort ist falsch.", p.Account.SignInError);
     }
 
+    [Fact]
+    public async Task AppStartResumesTheStoredSession()
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        var vorher = new Phone(cloud, new FakeEngine());
+        await vorher.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
+
+        var engine = new FakeEngine();
+        var p = new Phone(cloud, engine, secure: vorher.Secure);
+        p.Softphone.Start();
+
+        Assert.True(engine.IsRunning);
+        await Phone.Eventually(() => engine.Calls.Contains("add sip:21@127.0.0.1")
+            && p.Waehlauftraege.RealtimeState == TelefonKiRealtime.State.Subscribed && p.Kontakte.Kontakte.Count == 3);
+    }
+
     [Theory]
     [InlineData("freigeben", null)]
     [InlineData("ablehnen", "Die Anmeldung wurde im telefon.ki-Dashboard abgelehnt.")]

@@ -140,6 +140,7 @@ public sealed class CallJobTests(FarEnds far) : IClassFixture<FarEnds>, IAsyncLi
         Assert.Equal(art, _p.Anrufliste.Eintraege[0].Art);
         Assert.Equal(wie == "verpassen", _p.Notifier.Events.Contains("missed 22"));
         Assert.Equal(wie != "nichtstoeren", _p.Notifier.Events.Contains("ring standard"));
+        Assert.Equal(wie != "verpassen", B22.Saw("486 Busy Here"));
     }
 
     [Theory]

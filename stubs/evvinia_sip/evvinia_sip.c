@@ -6,7 +6,8 @@
  * sessions (hold by re-INVITE with a=sendonly, DTMF by INFO application/dtmf-relay, transfer by
  * REFER with the NOTIFY results reported), and every change is reported as one JSON event through
  * the callback given to tsip_init. Audio is a device and is not rebuilt: an SDP is offered and
- * answered, no RTP is sent, and the device list is a plain stand-in.
+ * answered, no RTP is sent, and the device list is a plain stand-in. Transports are UDP and TCP
+ * (no TLS, no SRTP).
  */
 #define _GNU_SOURCE
 #include <pthread.h>

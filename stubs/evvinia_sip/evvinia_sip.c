@@ -252,6 +252,12 @@ static bool sdp_holds(const struct sip_msg *msg)
 
 /* --- registration ------------------------------------------------------------------------- */
 
+static void reg_state(const struct account *acc, bool active, int code, const char *reason)
+{
+	emit("{\"type\":\"reg_state\",\"acc_id\":%d,\"active\":%s,\"status_code\":%d,\"reason\":\"%s\",\"uri\":\"%s\"}",
+	     acc->id, active ? "true" : "false", code, js(reason), js(acc->id_uri));
+}
+
 static void reg_resp(int err, const struct sip_msg *msg, void *arg)
 {
 	struct account *acc = arg;
@@ -261,8 +267,7 @@ static void reg_resp(int err, const struct sip_msg *msg, void *arg)
 	if (msg && msg->scode < 200) return;
 	plstr(msg ? &msg->reason : NULL, reason, sizeof(reason));
 	if (!msg) snprintf(reason, sizeof(reason), "%s", strerror(err));
-	emit("{\"type\":\"reg_state\",\"acc_id\":%d,\"active\":%s,\"status_code\":%d,\"reason\":\"%s\",\"uri\":\"%s\"}",
-	     acc->id, active ? "true" : "false", code, js(reason), js(acc->id_uri));
+	reg_state(acc, active, code, reason);
 }
 
 static int do_register(struct account *acc)
@@ -352,8 +357,7 @@ static int job_set_registration(void *arg)
 	if (!acc) return E_NOT_FOUND;
 	if (a->b) return do_register(acc) ? E_INTERNAL : 0;
 	acc->reg = mem_deref(acc->reg);
-	emit("{\"type\":\"reg_state\",\"acc_id\":%d,\"active\":false,\"status_code\":200,\"reason\":\"OK\",\"uri\":\"%s\"}",
-	     acc->id, js(acc->id_uri));
+	reg_state(acc, false, 200, "OK");
 	return 0;
 }
 

@@ -131,6 +131,12 @@ public sealed class Cloud
         return anonOk && token == _anonKey ? (null, null) : (null, Fehler(401, "JWT expired"));
     }
 
+    /// <summary>Drops every token of that user (called under the lock).</summary>
+    static void Vergessen(Dictionary<string, JsonObject> tokens, JsonObject? user)
+    {
+        foreach (var k in tokens.Where(kv => kv.Value == user).Select(kv => kv.Key).ToList()) tokens.Remove(k);
+    }
+
     IResult Session(JsonObject user)
     {
         var access = Token();
@@ -176,8 +182,8 @@ public sealed class Cloud
             if (user is null) return refusal!;
             lock (_lock)
             {
-                foreach (var d in new[] { _access, _refresh })
-                    foreach (var k in d.Where(kv => kv.Value == user).Select(kv => kv.Key).ToList()) d.Remove(k);
+                Vergessen(_access, user);
+                Vergessen(_refresh, user);
             }
             return Results.NoContent();
         });
@@ -387,8 +393,7 @@ public sealed class Cloud
         app.MapPost("/stub/sitzung-ablaufen", async (HttpContext ctx) =>
         {
             var user = UserByEmail((string?)(await Body(ctx))["email"]);
-            lock (_lock)
-                foreach (var k in _access.Where(kv => kv.Value == user).Select(kv => kv.Key).ToList()) _access.Remove(k);
+            lock (_lock) Vergessen(_access, user);
             return J(new JsonObject());
         });
     }

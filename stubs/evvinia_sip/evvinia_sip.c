@@ -4,8 +4,9 @@
  * libre-dev 1.1.0). One thread runs re_main; every tsip_* call is handed to it through an mqueue
  * and waits for its result. Accounts register with digest auth through sipreg, calls are sipsess
  * sessions (hold by re-INVITE with a=sendonly, DTMF by INFO application/dtmf-relay, transfer by
- * REFER with the NOTIFY results reported), and every change is reported as one JSON event through
- * the callback given to tsip_init. Audio is a device and is not rebuilt: an SDP is offered and
+ * REFER with the NOTIFY results reported; a call the far end took over is ended), and every change
+ * is reported as one JSON event through the callback given to tsip_init. Shutdown waits briefly for
+ * the un-REGISTERs and BYEs it sends. Audio is a device and is not rebuilt: an SDP is offered and
  * answered, no RTP is sent, and the device list is a plain stand-in. Transports are UDP and TCP
  * (no TLS, no SRTP).
  */
@@ -44,11 +45,19 @@ struct tsip_account_config {
 
 typedef void (event_cb)(char *json);
 
+/* User and password, held by every registration, session and REFER that authenticates with them,
+ * so a closing one still answers its challenge after its account is gone. */
+struct cred {
+	char *user, *password;
+};
+
 struct account {
 	int id;
-	char *id_uri, *registrar, *proxy, *user, *password, *params;
+	char *id_uri, *registrar, *proxy, *user, *params;
+	char cuser[80];
 	int transport, expires;
-	struct sipreg *reg;
+	struct cred *cred;
+	struct sipreg *reg, *prev;
 };
 
 struct call {
@@ -58,6 +67,8 @@ struct call {
 	struct sipsub *refer;
 	char remote_uri[256], callid[128], ltag[64], rtag[64];
 	bool incoming, established, local_hold, remote_hold, muted;
+	uint64_t estab_ms;
+	struct tmr tmr;
 	uint32_t sdp_ver;
 	uint16_t rtp_port;
 };
@@ -78,7 +89,9 @@ static struct {
 	bool transports;
 	struct account acc[MAX_ACC];
 	struct call calls[MAX_CALL];
-	int next_id;
+	int next_id, creds;
+	struct tmr tmr;
+	uint64_t stop_at;
 	int capture, playback;
 	int init_err;
 	pthread_mutex_t mtx;
@@ -125,8 +138,9 @@ static const char *plstr(const struct pl *pl, char *buf, size_t sz)
 static void call_state(struct call *c, const char *state, int status, const char *reason)
 {
 	emit("{\"type\":\"call_state\",\"call_id\":%d,\"acc_id\":%d,\"state\":\"%s\",\"last_status\":%d,"
-	     "\"last_reason\":\"%s\",\"remote_uri\":\"%s\",\"incoming\":%s,\"connect_duration_ms\":0}",
-	     c->id, c->acc ? c->acc->id : -1, state, status, js(reason), js(c->remote_uri), c->incoming ? "true" : "false");
+	     "\"last_reason\":\"%s\",\"remote_uri\":\"%s\",\"incoming\":%s,\"connect_duration_ms\":%llu}",
+	     c->id, c->acc ? c->acc->id : -1, state, status, js(reason), js(c->remote_uri), c->incoming ? "true" : "false",
+	     c->established ? (unsigned long long)(tmr_jiffies() - c->estab_ms) : 0ULL);
 }
 
 static void media_state(struct call *c)
@@ -209,6 +223,7 @@ static struct call *new_call(struct account *acc, bool incoming)
 
 static void free_call(struct call *c)
 {
+	tmr_cancel(&c->tmr);
 	c->refer = mem_deref(c->refer);
 	c->sess = mem_deref(c->sess);
 	c->id = 0;
@@ -219,12 +234,20 @@ static char *copy(const char *s)
 	return s && *s ? strdup(s) : NULL;
 }
 
+static void cred_destructor(void *arg)
+{
+	struct cred *cr = arg;
+	free(cr->user);
+	free(cr->password);
+	g.creds--;
+}
+
 static int auth_handler(char **user, char **pass, const char *realm, void *arg)
 {
-	struct account *acc = arg;
+	struct cred *cr = arg;
 	(void)realm;
-	int err = str_dup(user, acc->user);
-	return err ? err : str_dup(pass, acc->password);
+	int err = str_dup(user, cr->user);
+	return err ? err : str_dup(pass, cr->password);
 }
 
 /* An SDP with one audio stream; dir is sendrecv, sendonly (we hold) or recvonly. */
@@ -265,18 +288,32 @@ static void reg_resp(int err, const struct sip_msg *msg, void *arg)
 	int code = msg ? msg->scode : 408;
 	bool active = !err && msg && msg->scode >= 200 && msg->scode < 300;
 	if (msg && msg->scode < 200) return;
+	acc->prev = mem_deref(acc->prev);
 	plstr(msg ? &msg->reason : NULL, reason, sizeof(reason));
 	if (!msg) snprintf(reason, sizeof(reason), "%s", strerror(err));
 	reg_state(acc, active, code, reason);
 }
 
+/* Each registration has a contact of its own, so the un-REGISTER of the one it replaces can't remove
+ * it; the running one stays until the new one is answered (reg_resp). */
 static int do_register(struct account *acc)
 {
+	static unsigned n;
 	const char *routev[1] = { acc->proxy };
-	acc->reg = mem_deref(acc->reg);
-	return sipreg_register(&acc->reg, g.sip, acc->registrar, acc->id_uri, NULL, acc->id_uri, (uint32_t)acc->expires,
-			       acc->user, routev, acc->proxy ? 1 : 0, 0, auth_handler, acc, false, reg_resp, acc,
-			       acc->params, NULL);
+	struct sipreg *reg = NULL;
+	char cuser[sizeof(acc->cuser)];
+	snprintf(cuser, sizeof(cuser), "%s-%u", acc->user, ++n);
+	int err = sipreg_register(&reg, g.sip, acc->registrar, acc->id_uri, NULL, acc->id_uri, (uint32_t)acc->expires,
+				  cuser, routev, acc->proxy ? 1 : 0, 0, auth_handler, acc->cred, true, reg_resp, acc,
+				  acc->params, NULL);
+	if (err) return err;
+	if (acc->reg) {
+		mem_deref(acc->prev);
+		acc->prev = acc->reg;
+	}
+	acc->reg = reg;
+	memcpy(acc->cuser, cuser, sizeof(cuser));
+	return 0;
 }
 
 /* The local address is the one the system routes toward the first hop of the first account. */
@@ -322,7 +359,10 @@ static int job_account_add(void *arg)
 	acc->registrar = copy(cfg->registrar_uri);
 	acc->proxy = copy(cfg->proxy_uri);
 	acc->user = copy(cfg->auth_user);
-	acc->password = copy(cfg->auth_password);
+	if (!(acc->cred = mem_zalloc(sizeof(*acc->cred), cred_destructor))) return E_INTERNAL;
+	g.creds++;
+	acc->cred->user = copy(cfg->auth_user);
+	acc->cred->password = copy(cfg->auth_password);
 	acc->params = copy(cfg->contact_uri_params);
 	acc->transport = cfg->transport;
 	acc->expires = cfg->reg_timeout_s > 0 ? cfg->reg_timeout_s : 300;
@@ -331,10 +371,18 @@ static int job_account_add(void *arg)
 	return acc->id;
 }
 
-static void account_free(struct account *acc)
+/* Releasing a registration sends its un-REGISTER. */
+static void unregister(struct account *acc)
 {
 	acc->reg = mem_deref(acc->reg);
-	free(acc->id_uri); free(acc->registrar); free(acc->proxy); free(acc->user); free(acc->password); free(acc->params);
+	acc->prev = mem_deref(acc->prev);
+}
+
+static void account_free(struct account *acc)
+{
+	unregister(acc);
+	acc->cred = mem_deref(acc->cred);
+	free(acc->id_uri); free(acc->registrar); free(acc->proxy); free(acc->user); free(acc->params);
 	memset(acc, 0, sizeof(*acc));
 }
 
@@ -356,7 +404,7 @@ static int job_set_registration(void *arg)
 	struct account *acc = find_acc(a->a);
 	if (!acc) return E_NOT_FOUND;
 	if (a->b) return do_register(acc) ? E_INTERNAL : 0;
-	acc->reg = mem_deref(acc->reg);
+	unregister(acc);
 	reg_state(acc, false, 200, "OK");
 	return 0;
 }
@@ -392,6 +440,7 @@ static void estab_handler(const struct sip_msg *msg, void *arg)
 	plstr(c->incoming ? &msg->to.tag : &msg->from.tag, c->ltag, sizeof(c->ltag));
 	plstr(c->incoming ? &msg->from.tag : &msg->to.tag, c->rtag, sizeof(c->rtag));
 	c->established = true;
+	c->estab_ms = tmr_jiffies();
 	call_state(c, "CONFIRMED", 200, "OK");
 	media_state(c);
 }
@@ -441,7 +490,7 @@ static void conn_handler(const struct sip_msg *msg, void *arg)
 	char callid[128], ct[256], ring[128];
 	(void)arg;
 	for (int i = 0; i < MAX_ACC && !acc; i++)
-		if (g.acc[i].id_uri && !pl_strcmp(&msg->uri.user, g.acc[i].user)) acc = &g.acc[i];
+		if (g.acc[i].id_uri && !pl_strcmp(&msg->uri.user, g.acc[i].cuser)) acc = &g.acc[i];
 	for (int i = 0; i < MAX_ACC && !acc; i++)
 		if (g.acc[i].id_uri) acc = &g.acc[i];
 	if (!acc || g.suspended || !(c = new_call(acc, true))) {
@@ -451,7 +500,7 @@ static void conn_handler(const struct sip_msg *msg, void *arg)
 	c->remote_hold = sdp_holds(msg);
 	re_snprintf(c->remote_uri, sizeof(c->remote_uri), "%r", &msg->from.auri);
 	if (sipsess_accept(&c->sess, g.sock, msg, 180, "Ringing", acc->user, "application/sdp", NULL,
-			   auth_handler, acc, false, offer_handler, answer_handler, estab_handler, info_handler,
+			   auth_handler, acc->cred, true, offer_handler, answer_handler, estab_handler, info_handler,
 			   refer_handler, close_handler, c, NULL)) {
 		(void)sip_treply(NULL, g.sip, msg, 500, "Server Internal Error");
 		c->id = 0;
@@ -485,7 +534,7 @@ static int job_call_make(void *arg)
 	const char *routev[1] = { acc->proxy };
 	struct mbuf *desc = sdp(c);
 	int err = sipsess_connect(&c->sess, g.sock, a->s, NULL, acc->id_uri, acc->user, routev, acc->proxy ? 1 : 0,
-				  "application/sdp", desc, auth_handler, acc, false, offer_handler, answer_handler,
+				  "application/sdp", desc, auth_handler, acc->cred, true, offer_handler, answer_handler,
 				  progress_handler, estab_handler, info_handler, refer_handler, close_handler, c,
 				  "%s", hdrs);
 	mem_deref(desc);
@@ -558,6 +607,14 @@ static int job_call_dtmf(void *arg)
 	return 0;
 }
 
+/* The far end has taken the call over: this side ends it, as a phone does after a transfer. */
+static void transferred(void *arg)
+{
+	struct call *c = arg;
+	call_state(c, "DISCONNECTED", 200, "Normal call clearing");
+	free_call(c);
+}
+
 static void refer_notify(struct sip *sip, const struct sip_msg *msg, void *arg)
 {
 	struct call *c = arg;
@@ -570,6 +627,7 @@ static void refer_notify(struct sip *sip, const struct sip_msg *msg, void *arg)
 			bool final = pl_u32(&code) >= 200 || (ss && !re_regex(ss->val.p, ss->val.l, "terminated"));
 			emit("{\"type\":\"transfer_status\",\"call_id\":%d,\"status_code\":%u,\"reason\":\"%s\",\"final\":%s}",
 			     c->id, pl_u32(&code), js(plstr(&reason, r, sizeof(r))), final ? "true" : "false");
+			if (final && pl_u32(&code) / 100 == 2) tmr_start(&c->tmr, 0, transferred, c);
 		}
 	}
 	(void)sip_treply(NULL, sip, msg, 200, "OK");
@@ -585,14 +643,14 @@ static void refer_close(int err, const struct sip_msg *msg, const struct sipeven
 		     c->id, msg->scode, js(plstr(&msg->reason, r, sizeof(r))));
 	}
 	(void)err;
-	c->refer = NULL;
+	c->refer = mem_deref(c->refer);
 }
 
 static int refer(struct call *c, const char *refer_to)
 {
 	c->refer = mem_deref(c->refer);
 	return sipevent_drefer(&c->refer, g.evsock, sipsess_dialog(c->sess), c->acc ? c->acc->user : "",
-			       auth_handler, c->acc, false, refer_notify, refer_close, c,
+			       auth_handler, c->acc ? c->acc->cred : NULL, true, refer_notify, refer_close, c,
 			       "Refer-To: <%s>\r\nReferred-By: <%s>\r\n", refer_to, c->acc ? c->acc->id_uri : "");
 }
 
@@ -637,7 +695,7 @@ static int job_suspend(void *arg)
 	for (int i = 0; i < MAX_ACC; i++) {
 		struct account *acc = &g.acc[i];
 		if (!acc->id_uri) continue;
-		if (on) acc->reg = mem_deref(acc->reg);
+		if (on) unregister(acc);
 		else (void)do_register(acc);
 	}
 	return 0;
@@ -652,6 +710,15 @@ static int job_ip_change(void *arg)
 	return 0;
 }
 
+/* Stops re_main once every closing un-REGISTER, BYE and REFER has ended (their credentials are
+ * gone), or after two seconds. */
+static void stop_when_closed(void *arg)
+{
+	(void)arg;
+	if (g.creds > 0 && tmr_jiffies() < g.stop_at) tmr_start(&g.tmr, 20, stop_when_closed, NULL);
+	else re_cancel();
+}
+
 static int job_shutdown(void *arg)
 {
 	(void)arg;
@@ -659,7 +726,8 @@ static int job_shutdown(void *arg)
 		if (g.calls[i].sess) free_call(&g.calls[i]);
 	for (int i = 0; i < MAX_ACC; i++)
 		if (g.acc[i].id_uri) account_free(&g.acc[i]);
-	re_cancel();
+	g.stop_at = tmr_jiffies() + 2000;
+	stop_when_closed(NULL);
 	return 0;
 }
 

@@ -62,12 +62,14 @@ public sealed class CallJobTests(FarEnds far) : IClassFixture<FarEnds>, IAsyncLi
     Task Until(Func<bool> condition, int seconds = 10) => _ui.Until(condition, seconds);
     Task Do(Action action) => _ui.Run(action);
 
-    async Task Connect22()
+    /// <summary>Calls far end 22 and gives the call's Call-ID.</summary>
+    async Task<string> Connect22()
     {
         await Do(() => Phone.Dial("22"));
-        await B22.Event("CALL_INCOMING");
+        var callId = (string)(await B22.Event("CALL_INCOMING"))["id"]!;
         await B22.Command("accept");
         await Until(() => Phone.Call is { IsConnected: true });
+        return callId;
     }
 
     [Fact]
@@ -187,13 +189,14 @@ public sealed class CallJobTests(FarEnds far) : IClassFixture<FarEnds>, IAsyncLi
         await Do(() => Phone.Transfer("23"));
         await B23.Event("CALL_INCOMING", "sip:22@127.0.0.1");
         await B23.Command("accept");
-        await Until(() => Phone.Log.Any(l => l.Contains("Weiterleitung von Bernd Anrufer erfolgreich")));
+        await Until(() => Phone.Log.Any(l => l.Contains("Weiterleitung von Bernd Anrufer erfolgreich")) && Phone.Calls.Count == 0);
+        Assert.Equal((AnrufArt.Ausgehend, "22"), (_p.Anrufliste.Eintraege[0].Art, _p.Anrufliste.Eintraege[0].Nummer));
     }
 
     [Fact]
     public async Task SecondCallSwapAndAttendedTransfer()
     {
-        await Connect22();
+        var callId = await Connect22();
         await Do(() => Assert.True(Phone.CanStartSecondCall));
         await Do(() => Phone.Dial("23"));
         await B23.Event("CALL_INCOMING");
@@ -204,7 +207,7 @@ public sealed class CallJobTests(FarEnds far) : IClassFixture<FarEnds>, IAsyncLi
         await Do(Phone.TransferAttended);
         await Until(() => Phone.Log.Any(l => l.Contains("Verbinde Carla Zeller mit Bernd Anrufer")));
         await B22.Event("CALL_INCOMING", "sip:23@127.0.0.1");
-        Assert.True(B22.Saw("Replaces"));
+        Assert.True(B23.Saw($"Refer-To: <sip:22@127.0.0.1?Replaces={callId}%3Bto-tag%3D"));
         await Until(() => Phone.Log.Any(l => l.Contains("Weiterleitung von Carla Zeller")));
     }
 
@@ -225,15 +228,49 @@ public sealed class CallJobTests(FarEnds far) : IClassFixture<FarEnds>, IAsyncLi
         Assert.Equal(-3, Assert.Throws<SipEngineException>(() => _engine.SetAudioDevices(7, devices[1].Id)).Code);
     }
 
+    /// <summary>Far end 22 calls the phone once it has registered anew, and the phone declines.</summary>
+    async Task ReachedAfterRegistering(int registrierungenVorher)
+    {
+        await Until(() => Phone.Log.Count(l => l.Contains("Registriert als")) > registrierungenVorher && Phone.Registration.IsRegistered);
+        B22.Forget();
+        await B22.Command("dial", An21);
+        await Until(() => Phone.RingingCall is not null);
+        await Do(Phone.Hangup);
+        await B22.Event("CALL_CLOSED");
+        await Until(() => Phone.Calls.Count == 0);
+    }
+
+    Task<int> Registrierungen() => _ui.Get(() => Phone.Log.Count(l => l.Contains("Registriert als")));
+
     [Fact]
     public async Task StandbyWakeAndNetworkChangeRegisterAgain()
     {
+        for (var i = 0; i < 3; i++)
+        {
+            var vorher = await Registrierungen();
+            await _ui.Get(() => _p.Account.ProvisionAsync("manuell", CancellationToken.None)).Unwrap();
+            await ReachedAfterRegistering(vorher);
+            vorher = await Registrierungen();
+            await Do(() => Phone.NetworkChanged(true, "eth0"));
+            await ReachedAfterRegistering(vorher);
+        }
+        var davor = await Registrierungen();
         await Do(Phone.Suspend);
         Assert.True(_engine.IsSuspended);
         await Do(Phone.Resume);
         Assert.False(_engine.IsSuspended);
-        await Until(() => Phone.Registration.IsRegistered);
-        await Do(() => Phone.NetworkChanged(true, "eth0"));
-        await Until(() => Phone.Log.Any(l => l.Contains("Netzwechsel abgeschlossen")) && Phone.Registration.IsRegistered);
+        await ReachedAfterRegistering(davor);
+
+        // Ended, the phone has unregistered: the server knows it no longer.
+        await Do(Phone.Shutdown);
+        B22.Forget();
+        await B22.Command("dial", An21);
+        await B22.Event("CALL_CLOSED");
+        Assert.True(B22.Saw("404 Not Found"));
+
+        // A new start over the stored session registers again.
+        _p = new Phone(_cloud, _engine = new SipEngine(_ui.Dispatch), secure: _p.Secure);
+        await _ui.Run(Phone.Start);
+        await ReachedAfterRegistering(0);
     }
 }

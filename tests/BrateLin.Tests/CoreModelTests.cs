@@ -110,17 +110,18 @@ public class CoreModelTests
     }
 
     [Theory]
-    [InlineData("kein-guid", "0211 123", null)]
-    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "", null)]
-    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "0211 abc", null)]
-    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "0211 / 123-4", "02111234")]
-    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "", "+492111234")]
-    public void WaehlauftragFromNeedsIdAndDialableNumber(string id, string nummer, string? erwartet)
+    [InlineData("kein-guid", "0211 123", null, null)]
+    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "", null, null)]
+    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "0211 abc", null, null)]
+    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "0211 / 123-4", "+492111234", "02111234")]
+    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "", "+492111234", "+492111234")]
+    [InlineData("0b4c2f0e-5a7e-4c1e-9d55-2f4f6a1e0c11", "(22)", "22", "22")]
+    public void WaehlauftragFromNeedsIdAndDialableNumber(string id, string nummer, string? kanonisch, string? erwartet)
     {
         var daten = new WaehlauftragClaimAntwort.AuftragDaten
         {
             Id = id, ZielNummer = nummer, Anzeigename = " Kunde ", Kontext = new() { Quelle = "CRM" },
-            ZielNummerKanonisch = erwartet?.StartsWith('+') == true ? erwartet : null,
+            ZielNummerKanonisch = kanonisch,
         };
         var a = Waehlauftrag.Waehlauftrag.From(daten);
         Assert.Equal(erwartet, a?.ZielNummer);

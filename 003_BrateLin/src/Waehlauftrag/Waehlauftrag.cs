@@ -18,15 +18,16 @@ public sealed record Waehlauftrag
     public static string IdText(Guid id) => id.ToString("D");
 
     /// <summary>
-    /// The number as entered, else the canonical one, without separators; only digits, '+', '*' and
-    /// '#' are dialable.
+    /// The number as entered where it is dialable, else the canonical one, without separators; only
+    /// digits, '+', '*' and '#' are dialable.
     /// </summary>
     public static Waehlauftrag? From(WaehlauftragClaimAntwort.AuftragDaten d)
     {
+        static bool Waehlbar(string n) => n.Length > 0 && n.All(c => char.IsAsciiDigit(c) || c is '+' or '*' or '#');
         if (!Guid.TryParse(d.Id, out var id)) return null;
         var nummer = Telefonie.Softphone.NormalizeNumber(d.ZielNummer);
-        if (nummer.Length == 0) nummer = Telefonie.Softphone.NormalizeNumber(d.ZielNummerKanonisch ?? "");
-        if (nummer.Length == 0 || !nummer.All(c => char.IsAsciiDigit(c) || c is '+' or '*' or '#')) return null;
+        if (!Waehlbar(nummer)) nummer = Telefonie.Softphone.NormalizeNumber(d.ZielNummerKanonisch ?? "");
+        if (!Waehlbar(nummer)) return null;
         return new Waehlauftrag
         {
             Id = id,

@@ -6,8 +6,9 @@
  * contacts and telefonie_waehlauftraege with simple PostgREST filters (/rest/v1), the two dial-job
  * RPCs, the realtime websocket in the Phoenix form (join, reply, heartbeat, access_token,
  * postgres_changes), and, over HTTPS with a certificate made at start, an update manifest and an
- * installer. Dashboard actions that no app code calls live under /stub: make, approve or refuse a
- * pairing code, create a dial job, change an account, expire sessions, fetch the certificate.
+ * installer of the version seed.json names. Dashboard actions that no app code calls live under
+ * /stub: make, approve or refuse a pairing code, create a dial job, change an account, expire
+ * sessions, publish an update, fetch the certificate.
  * Start: dotnet run --project stubs/telefonki -- --urls http://127.0.0.1:PORT [--https-port PORT]
  */
 using System.Net;
@@ -33,7 +34,6 @@ public static class Program
 
 public sealed class Cloud
 {
-    public const string UpdateVersion = "9.9.9";
     const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
     const string Jobs = "telefonie_waehlauftraege";
 
@@ -42,10 +42,15 @@ public sealed class Cloud
     readonly List<JsonObject> _users;
     readonly int _expiresIn;
     readonly Dictionary<string, JsonObject> _access = new(), _refresh = new(), _tokenHashes = new();
+    // Access and refresh tokens -> their session: one per sign-in, kept by each refresh.
+    readonly Dictionary<string, string> _sessions = new();
     readonly Dictionary<string, Pairing> _pairings = new();
     readonly List<JsonObject> _jobs = new();
     readonly List<Subscriber> _subscribers = new();
-    readonly byte[] _installer = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("BrateLin installer stand-in " + UpdateVersion + "\n", 2000)));
+    // The published update: its version, a wrong hash in the manifest if asked, and its installer.
+    string _updateVersion = "";
+    bool _wrongHash;
+    byte[] _installer = [];
     readonly X509Certificate2 _cert = MakeCertificate();
 
     sealed class Pairing
@@ -68,6 +73,14 @@ public sealed class Cloud
         _users = seed["users"]!.AsArray().Select(u => u!.AsObject()).ToList();
         foreach (var u in _users) u["geraete"] = new JsonArray();
         _expiresIn = expiresIn;
+        Publish((string)seed["update_version"]!, false);
+    }
+
+    void Publish(string version, bool wrongHash)
+    {
+        _updateVersion = version;
+        _wrongHash = wrongHash;
+        _installer = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("BrateLin installer stand-in " + version + "\n", 2000)));
     }
 
     public static WebApplication Build(string[] args)
@@ -122,13 +135,18 @@ public sealed class Cloud
     (JsonObject? User, IResult? Refusal) Caller(HttpContext ctx, bool anonOk = false)
     {
         if (ctx.Request.Headers["apikey"].ToString() != _anonKey) return (null, Fehler(401, "Invalid API key"));
-        var bearer = ctx.Request.Headers.Authorization.ToString();
-        var token = bearer.StartsWith("Bearer ", StringComparison.Ordinal) ? bearer[7..] : "";
+        var token = Bearer(ctx);
         lock (_lock)
         {
             if (_access.TryGetValue(token, out var user)) return (user, null);
         }
         return anonOk && token == _anonKey ? (null, null) : (null, Fehler(401, "JWT expired"));
+    }
+
+    static string Bearer(HttpContext ctx)
+    {
+        var bearer = ctx.Request.Headers.Authorization.ToString();
+        return bearer.StartsWith("Bearer ", StringComparison.Ordinal) ? bearer[7..] : "";
     }
 
     /// <summary>Drops every token of that user (called under the lock).</summary>
@@ -137,7 +155,7 @@ public sealed class Cloud
         foreach (var k in tokens.Where(kv => kv.Value == user).Select(kv => kv.Key).ToList()) tokens.Remove(k);
     }
 
-    IResult Session(JsonObject user)
+    IResult Session(JsonObject user, string? session = null)
     {
         var access = Token();
         var refresh = Token();
@@ -145,6 +163,7 @@ public sealed class Cloud
         {
             _access[access] = user;
             _refresh[refresh] = user;
+            _sessions[access] = _sessions[refresh] = session ?? Token();
         }
         return J(new JsonObject
         {
@@ -166,8 +185,13 @@ public sealed class Cloud
                     ? Session(user) : J(new JsonObject { ["msg"] = "E-Mail oder Passwort ist falsch." }, 400);
             }
             JsonObject? owner;
-            lock (_lock) _refresh.Remove((string?)b["refresh_token"] ?? "", out owner);
-            return owner is not null ? Session(owner) : J(new JsonObject { ["msg"] = "Refresh-Token ungueltig" }, 400);
+            string? session;
+            lock (_lock)
+            {
+                _refresh.Remove((string?)b["refresh_token"] ?? "", out owner);
+                _sessions.Remove((string?)b["refresh_token"] ?? "", out session);
+            }
+            return owner is not null ? Session(owner, session) : J(new JsonObject { ["msg"] = "Refresh-Token ungueltig" }, 400);
         });
         app.MapPost("/auth/v1/verify", async (HttpContext ctx) =>
         {
@@ -182,8 +206,22 @@ public sealed class Cloud
             if (user is null) return refusal!;
             lock (_lock)
             {
-                Vergessen(_access, user);
-                Vergessen(_refresh, user);
+                // scope=local ends the caller's session; none or global every session of the user.
+                if (ctx.Request.Query["scope"] == "local")
+                {
+                    var session = _sessions[Bearer(ctx)];
+                    foreach (var t in _sessions.Where(kv => kv.Value == session).Select(kv => kv.Key).ToList())
+                    {
+                        _access.Remove(t);
+                        _refresh.Remove(t);
+                        _sessions.Remove(t);
+                    }
+                }
+                else
+                {
+                    Vergessen(_access, user);
+                    Vergessen(_refresh, user);
+                }
             }
             return Results.NoContent();
         });
@@ -235,7 +273,7 @@ public sealed class Cloud
                         ["nebenstelle"] = nebenstelle?.DeepClone(), ["geraete"] = geraete.DeepClone(),
                         ["ausgehende_rufnummern"] = user["ausgehende_rufnummern"]?.DeepClone(),
                     });
-                if (konto["modul_aktiv"]?.GetValue<bool>() != true) return Fehler(403, "Softphone ist fuer dieses Konto nicht freigeschaltet.");
+                if (konto["modul_aktiv"]?.GetValue<bool>() != true) return Fehler(403, "Modul Softphone im Konto abgeschaltet");
                 if (nebenstelle is null) return Fehler(404, "Keine Nebenstelle fuer diesen Benutzer");
                 if ((string?)nebenstelle["status"] == "gesperrt") return Fehler(423, "Nebenstelle gesperrt");
                 var id = (string?)b["geraete_id"] ?? "";
@@ -278,12 +316,13 @@ public sealed class Cloud
             if (user is null) return refusal!;
             lock (_lock)
             {
-                IEnumerable<JsonObject> rows = table switch
+                IEnumerable<JsonObject>? rows = table switch
                 {
                     "contacts" => user["contacts"]!.AsArray().Select(c => c!.AsObject()),
                     Jobs => _jobs.Where(j => (string?)j["user_id"] == (string?)user["id"]),
-                    _ => [],
+                    _ => null,
                 };
+                if (rows is null) return Fehler(404, "Tabelle " + table + " gibt es nicht");
                 return J(new JsonArray(Query(rows, ctx.Request.Query).Select(r => (JsonNode)r.DeepClone()).ToArray()));
             }
         });
@@ -321,14 +360,22 @@ public sealed class Cloud
 
         app.Map("/realtime/v1/websocket", Realtime);
 
-        app.MapGet("/updates/manifest.json", (HttpContext ctx) => J(new JsonObject
+        app.MapGet("/updates/manifest.json", (HttpContext ctx) =>
         {
-            ["version"] = UpdateVersion,
-            ["downloadUrl"] = $"https://{ctx.Request.Host}/updates/BrateLinSetup-{UpdateVersion}.exe",
-            ["sha256"] = Convert.ToHexString(SHA256.HashData(ctx.Request.Query.ContainsKey("falscher_hash") ? [] : _installer)),
-            ["releaseNotes"] = "Stand-in-Version", ["releaseDate"] = "2026-12-01T00:00:00Z",
-        }));
-        app.MapGet($"/updates/BrateLinSetup-{UpdateVersion}.exe", () => Results.Bytes(_installer, "application/octet-stream"));
+            lock (_lock)
+                return J(new JsonObject
+                {
+                    ["version"] = _updateVersion,
+                    ["downloadUrl"] = $"https://{ctx.Request.Host}/updates/BrateLinSetup-{_updateVersion}.exe",
+                    ["sha256"] = Convert.ToHexString(SHA256.HashData(_wrongHash ? [] : _installer)),
+                    ["releaseNotes"] = "Stand-in-Version", ["releaseDate"] = "2026-12-01T00:00:00Z",
+                });
+        });
+        app.MapGet("/updates/{datei}", (string datei) =>
+        {
+            lock (_lock)
+                return datei == $"BrateLinSetup-{_updateVersion}.exe" ? Results.Bytes(_installer, "application/octet-stream") : Results.NotFound();
+        });
 
         // Dashboard actions of the stand-in: what a person does in the telefon.ki dashboard.
         app.MapGet("/stub/zertifikat", () => Results.Text(_cert.ExportCertificatePem()));
@@ -389,6 +436,12 @@ public sealed class Cloud
                 if (b["ohne_nebenstelle"]?.GetValue<bool>() == true) user["nebenstelle"] = null;
                 return J(user.DeepClone());
             }
+        });
+        app.MapPost("/stub/update", async (HttpContext ctx) =>
+        {
+            var b = await Body(ctx);
+            lock (_lock) Publish((string?)b["version"] ?? _updateVersion, (bool?)b["falscher_hash"] ?? false);
+            return J(new JsonObject { ["version"] = _updateVersion });
         });
         app.MapPost("/stub/sitzung-ablaufen", async (HttpContext ctx) =>
         {

@@ -75,7 +75,7 @@ public class AccountJobTests
     [InlineData("max_geraete", "Geraetelimit erreicht - bitte im Dashboard ein altes Geraet abmelden.", false)]
     [InlineData("ohne_nebenstelle", "Fuer deinen Benutzer ist keine Nebenstelle eingerichtet - bitte im telefon.ki-Dashboard anlegen lassen.", true)]
     [InlineData("gesperrt", "Deine Nebenstelle ist gesperrt - bitte im telefon.ki-Dashboard entsperren lassen.", true)]
-    [InlineData("modul_aus", "Softphone ist fuer dieses Konto nicht freigeschaltet.", true)]
+    [InlineData("modul_aus", "Modul Softphone im Konto abgeschaltet", true)]
     public async Task BlockedAccountsGiveTheirReason(string sperre, string grund, bool widerrufen)
     {
         await using var cloud = await CloudHost.StartAsync();
@@ -144,6 +144,48 @@ public class AccountJobTests
         Assert.Equal($"call sip:0211555022@127.0.0.1 X-Evvinia-Waehlauftrag: {id}", Assert.Single(anrufe));
         var verlierer = phones.Single(p => !p.Softphone.Calls.Any());
         Assert.Contains(verlierer.Softphone.Log, l => l.Contains("Waehlauftrag (Realtime): anderes Geraet bzw. "));
+
+        // With the window hidden a job is announced, and a tap on the notification dials it.
+        foreach (var p in phones) p.Sichtbar = false;
+        var zweiter = (string)(await cloud.Dashboard("waehlauftrag", new { email = CloudHost.Anna, ziel_nummer = "23", anzeigename = "Carla" }))["id"]!;
+        await Phone.Eventually(() => verlierer.Notifier.Events.Contains("job Carla"));
+        verlierer.Waehlauftraege.Angetippt(Guid.Parse(zweiter));
+        await Phone.Eventually(() => ((FakeEngine)verlierer.Engine).Calls.Contains($"call sip:23@127.0.0.1 X-Evvinia-Waehlauftrag: {zweiter}"));
+    }
+
+    [Fact]
+    public async Task CallListKeepsAnsweredMissedAndOutgoingCalls()
+    {
+        await using var cloud = await CloudHost.StartAsync();
+        var engine = new FakeEngine();
+        var p = new Phone(cloud, engine);
+        p.Softphone.Start();
+        await p.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
+        await p.Kontakte.AktualisierenAsync();
+        engine.Raise(new RegStateEvent { Active = true, StatusCode = 200, Uri = "sip:21@127.0.0.1" });
+
+        engine.Raise(new IncomingCallEvent { CallId = 101, RemoteUri = "sip:22@127.0.0.1" });
+        p.Softphone.Answer();
+        engine.Raise(new CallStateEvent { CallId = 101, State = CallState.Confirmed, Incoming = true });
+        await Task.Delay(1100);
+        engine.Raise(new CallStateEvent { CallId = 101, State = CallState.Disconnected, LastStatus = 200, Incoming = true });
+        engine.Raise(new IncomingCallEvent { CallId = 102, RemoteUri = "sip:23@127.0.0.1" });
+        engine.Raise(new CallStateEvent { CallId = 102, State = CallState.Disconnected, LastStatus = 487, Incoming = true });
+        p.Softphone.Dial("22");
+        var raus = p.Softphone.Calls.Single().Id;
+        engine.Raise(new CallStateEvent { CallId = raus, State = CallState.Confirmed });
+        engine.Raise(new CallStateEvent { CallId = raus, State = CallState.Disconnected, LastStatus = 200 });
+
+        var liste = p.Anrufliste;
+        Assert.Equal([(AnrufArt.Ausgehend, "Bernd Anrufer"), (AnrufArt.Verpasst, "Carla Zeller"), (AnrufArt.Eingehend, "Bernd Anrufer")],
+            liste.Eintraege.Select(e => (e.Art, e.Anzeigename)));
+        Assert.Equal([0, 0], liste.Eintraege.Take(2).Select(e => e.Dauer));
+        Assert.True(liste.Eintraege[2].Dauer >= 1);
+        Assert.Equal(1, liste.VerpassteAnrufe);
+        liste.Entfernen(liste.Eintraege[1].Id);
+        Assert.Equal((2, 0), (liste.Eintraege.Count, liste.VerpassteAnrufe));
+        liste.Leeren();
+        Assert.Empty(liste.Eintraege);
     }
 
     sealed record WaehlauftragZeile(string Id, string Status);
@@ -153,6 +195,8 @@ public class AccountJobTests
     {
         await using var cloud = await CloudHost.StartAsync();
         var p = new Phone(cloud, new FakeEngine());
+        var anderes = new Phone(cloud, new FakeEngine());
+        await anderes.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
         p.Softphone.Start();
         await p.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
         p.Anrufliste.Eintragen(AnrufArt.Ausgehend, new ActiveCall { RemoteUri = "sip:22@127.0.0.1" });
@@ -166,25 +210,30 @@ public class AccountJobTests
         Assert.Empty(p.Anrufliste.Eintraege);
         Assert.Empty(p.Kontakte.Kontakte);
         var konto = await cloud.Dashboard("konto", new { email = CloudHost.Anna });
-        Assert.Empty(konto["geraete"]!.AsArray());
+        Assert.Single(konto["geraete"]!.AsArray());
         Assert.IsType<AccountPhase.SignedOut>(p.Account.Phase);
+        // The user's other device stays signed in.
+        await anderes.Kontakte.AktualisierenAsync();
+        Assert.Equal((true, 3), (anderes.Account.IsSignedIn, anderes.Kontakte.Kontakte.Count));
     }
 
     [Theory]
-    [InlineData("", UpdateStage.Bereit)]
-    [InlineData("?falscher_hash=1", UpdateStage.Fehler)]
-    public async Task UpdateIsDownloadedAndHashChecked(string query, UpdateStage stage)
+    [InlineData("2.0.0", false, UpdateStage.Bereit)]
+    [InlineData("1.0.0", false, UpdateStage.Keins)]
+    [InlineData("2.0.0", true, UpdateStage.Fehler)]
+    public async Task UpdateIsDownloadedAndHashChecked(string version, bool falscherHash, UpdateStage stage)
     {
         await using var cloud = await CloudHost.StartAsync();
+        await cloud.Dashboard("update", new { version, falscher_hash = falscherHash });
         using var http = await cloud.HttpsClientAsync();
         var dir = Directory.CreateTempSubdirectory().FullName;
-        var flow = new UpdateFlow(new UpdateChecker(http, cloud.HttpsUrl + "/updates/manifest.json" + query, "1.0.0"), dir);
+        var flow = new UpdateFlow(new UpdateChecker(http, cloud.HttpsUrl + "/updates/manifest.json", "1.0.0"), dir);
 
         await flow.PruefenAsync(force: true);
 
         Assert.Equal(stage, flow.Stage);
-        Assert.Equal("9.9.9", flow.Manifest?.Version);
-        Assert.Equal(stage == UpdateStage.Bereit, File.Exists(Path.Combine(dir, "BrateLinSetup-9.9.9.exe")));
+        Assert.Equal(stage == UpdateStage.Keins ? null : version, flow.Manifest?.Version);
+        Assert.Equal(stage == UpdateStage.Bereit, File.Exists(Path.Combine(dir, $"BrateLinSetup-{version}.exe")));
         Assert.Equal(stage == UpdateStage.Fehler ? "Pruefsumme des Installers stimmt nicht - Download verworfen." : null, flow.Fehler);
     }
 }

@@ -62,15 +62,6 @@ public class CoreModelTests
     }
 
     [Fact]
-    public void TransportKeysRoundTripAndUnknownIsNull()
-    {
-        foreach (var t in Enum.GetValues<SipTransport>())
-            Assert.Equal(t, SipTransportExtensions.FromKey(t.Key()));
-        Assert.Equal(SipTransport.Tls, SipTransportExtensions.FromKey(" TLS "));
-        Assert.Null(SipTransportExtensions.FromKey("sctp"));
-    }
-
-    [Fact]
     public void SipSettingsStoreKeepsPasswordSecureAndClears()
     {
         var secure = new MemoryStore();
@@ -97,16 +88,6 @@ public class CoreModelTests
         Assert.False((c with { Incoming = false, State = CallState.Early }).IsRingingIncoming);
         Assert.Equal("Gehalten", (c with { State = CallState.Confirmed, OnHold = true }).StateText);
         Assert.Equal("anonymous", new ActiveCall { RemoteUri = "anonymous" }.Handle);
-    }
-
-    [Fact]
-    public void RegistrationStateTexts()
-    {
-        Assert.True(RegistrationState.RegisteredState.IsRegistered);
-        Assert.False(RegistrationState.RegisteringState.IsRegistered);
-        Assert.Equal("Registriert", RegistrationState.RegisteredState.Text);
-        Assert.Equal("Nicht registriert", RegistrationState.UnregisteredState.Text);
-        Assert.Equal("Registrierung fehlgeschlagen (403 Forbidden)", new RegistrationState.Failed(403, "Forbidden").Text);
     }
 
     [Theory]

@@ -85,7 +85,7 @@ public class TelefonKiClientTests
         var e = await Assert.ThrowsAsync<TelefonKiException>(() => c.RpcAsync<object>("x", new { }, Session));
         Assert.Equal(TelefonKiErrorKind.Network, e.Kind);
 
-        var leer = new TelefonKiClient(TelefonKiConfig.Leer, new HttpClient(h));
+        var leer = new TelefonKiClient(new TelefonKiConfig("", ""), new HttpClient(h));
         Assert.False(leer.IsConfigured);
         Assert.Equal(TelefonKiErrorKind.Network, (await Assert.ThrowsAsync<TelefonKiException>(() => leer.SignInAsync("a", "b"))).Kind);
         Assert.Single(h.Requests);

@@ -17,8 +17,6 @@ namespace BrateLin.TelefonKi;
 /// <summary>Adresse und Anon-Key der telefon.ki-Instanz; beides leer heisst nicht eingerichtet.</summary>
 public sealed record TelefonKiConfig(string Url, string AnonKey)
 {
-    public static readonly TelefonKiConfig Leer = new("", "");
-
     public bool IsConfigured => AnonKey.Length > 0
         && Uri.TryCreate(Url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 }
@@ -54,10 +52,13 @@ public sealed class TelefonKiClient(TelefonKiConfig config, HttpClient http)
         => AuthAsync("/auth/v1/token?grant_type=refresh_token", new { refresh_token = session.RefreshToken },
             TelefonKiErrorKind.SessionExpired, session.Email, default);
 
-    /// <summary>Abmelden ist Bestpflege: scheitert es, gilt die Sitzung lokal trotzdem als beendet.</summary>
+    /// <summary>
+    /// Abmelden ist Bestpflege: scheitert es, gilt die Sitzung lokal trotzdem als beendet. Nur diese
+    /// Sitzung endet (scope=local); andere Geraete bleiben angemeldet.
+    /// </summary>
     public async Task SignOutAsync(TelefonKiSession session)
     {
-        try { await SendAsync(HttpMethod.Post, "/auth/v1/logout", null, session.AccessToken, null, default).ConfigureAwait(false); }
+        try { await SendAsync(HttpMethod.Post, "/auth/v1/logout?scope=local", null, session.AccessToken, null, default).ConfigureAwait(false); }
         catch (TelefonKiException) { }
     }
 

@@ -1,12 +1,15 @@
 /*
  * The one window of the app. It hosts the views and shows one of them: the call screen while a
  * call exists, otherwise the page chosen in the top navigation or by Show, with Back going to the
- * page before. It renders the shown view whenever the services report a change. Closing the window
+ * page before. It renders the shown view whenever the services report a change, above it a bar while
+ * the network is gone and one for an update that loads, waits to be installed or failed. Closing the window
  * only hides it, so the phone stays registered; PrepareQuit lets the next close go through.
  * Digits typed anywhere but a text box go to the dial page.
  */
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.UI.Windowing;
@@ -15,6 +18,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using BrateLin.App.Views;
 using BrateLin.TelefonKi;
+using BrateLin.Update;
 using Windows.System;
 
 namespace BrateLin.App;
@@ -130,10 +134,19 @@ public sealed partial class MainWindow : Window
 
     void Render()
     {
-        // Nach der Anmeldung verschwindet die Anmeldeseite.
-        if (_seite == Page.Login && _services.Account.Phase is AccountPhase.Ready && _services.Phone.Settings.IsComplete) Back();
+        // Nach der Anmeldung verschwindet die Anmeldeseite, nachdem sie die Zugangsdaten geleert hat.
+        if (_seite == Page.Login && _services.Account.Phase is AccountPhase.Ready && _services.Phone.Settings.IsComplete)
+        {
+            _login.Render();
+            Back();
+            return;
+        }
         var imGespraech = _services.Phone.Calls.Count > 0;
-        Nav.IsBackButtonVisible = _zurueck.Count > 0 && !imGespraech ? NavigationViewBackButtonVisible.Visible : NavigationViewBackButtonVisible.Collapsed;
+        var zurueck = _zurueck.Count > 0 && !imGespraech;
+        Nav.IsBackButtonVisible = zurueck ? NavigationViewBackButtonVisible.Visible : NavigationViewBackButtonVisible.Collapsed;
+        Nav.IsBackEnabled = zurueck;
+        NetzBar.IsOpen = !_services.NetzVerfuegbar;
+        RenderUpdate();
         _navigiert = true;
         Nav.SelectedItem = Nav.MenuItems.OfType<NavigationViewItem>().FirstOrDefault(i => (string)i.Tag == _seite.ToString());
         _navigiert = false;
@@ -147,6 +160,30 @@ public sealed partial class MainWindow : Window
             case Page.Protokoll: Host.Content = _log; _log.Render(); break;
             case Page.Login: Host.Content = _login; _login.Render(); break;
         }
+    }
+
+    /// <summary>Ein ladendes, bereites oder gescheitertes Update; bereit mit dem Knopf, der den Installer startet.</summary>
+    void RenderUpdate()
+    {
+        var flow = _services.Updates.Flow;
+        var text = SettingsView.UpdateStageText(flow);
+        UpdateBar.IsOpen = text is not null;
+        UpdateBar.Message = text ?? "";
+        UpdateBar.Severity = flow.Stage switch
+        {
+            UpdateStage.Bereit => InfoBarSeverity.Success,
+            UpdateStage.Fehler => InfoBarSeverity.Error,
+            _ => InfoBarSeverity.Informational,
+        };
+        InstallierenButton.Visibility = flow.Stage == UpdateStage.Bereit ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>Der Installer beendet die App danach mit --quit, das waehrend eines Gespraechs abgelehnt wird.</summary>
+    void Installieren_Click(object sender, RoutedEventArgs e)
+    {
+        if (_services.Updates.Flow.InstallerPath is not { } pfad) return;
+        try { Process.Start(new ProcessStartInfo(pfad) { UseShellExecute = true }); }
+        catch (Win32Exception ex) { _services.Phone.AddLog("Installer konnte nicht starten: " + ex.Message); }
     }
 
     void Nav_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)

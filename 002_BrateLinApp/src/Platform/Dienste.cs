@@ -52,7 +52,8 @@ internal sealed class ToastNotifier : INotifier, IDisposable
         .AddText("Eingehender Anruf").AddText(displayName == handle ? handle : $"{displayName} ({handle})")
         .AddButton(new AppNotificationButton("Annehmen").AddArgument("action", "answer").AddArgument("call", callId.ToString()))
         .AddButton(new AppNotificationButton("Ablehnen").AddArgument("action", "reject").AddArgument("call", callId.ToString()))
-        .SetScenario(AppNotificationScenario.IncomingCall), "anruf-" + callId);
+        // Stumm: es klingelt der RingtonePlayer, und ein anklopfender zweiter Anruf klingelt nicht.
+        .SetScenario(AppNotificationScenario.IncomingCall).MuteAudio(), "anruf-" + callId);
 
     public void ClearIncomingCall(int callId) => _ = AppNotificationManager.Default.RemoveByTagAsync("anruf-" + callId);
 

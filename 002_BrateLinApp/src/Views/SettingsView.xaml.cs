@@ -221,17 +221,20 @@ internal sealed partial class SettingsView : UserControl
         var flow = _services.Updates.Flow;
         UpdateStatusText.Text = !_services.Updates.IsEnabled
             ? "In diesem Build nicht konfiguriert"
-            : flow.Stage switch
-            {
-                UpdateStage.LaedtHerunter => "Version " + flow.Manifest?.Version + " wird geladen ...",
-                UpdateStage.Bereit => "Version " + flow.Manifest?.Version + " bereit zur Installation",
-                UpdateStage.Fehler => "Fehlgeschlagen: " + flow.Fehler,
-                _ => _services.Updates.LastError is { } err ? "Pruefung fehlgeschlagen: " + err : "Aktuell",
-            };
+            : UpdateStageText(flow) ?? (_services.Updates.LastError is { } err ? "Pruefung fehlgeschlagen: " + err : "Aktuell");
         // The button stays disabled while a download is in the `LaedtHerunter` stage, so checks cannot
         // overlap.
         CheckUpdateButton.IsEnabled = _services.Updates.IsEnabled && flow.Stage != UpdateStage.LaedtHerunter;
     }
+
+    /// <summary>The words for a loading, ready or failed update; null in any other stage.</summary>
+    internal static string? UpdateStageText(UpdateFlow flow) => flow.Stage switch
+    {
+        UpdateStage.LaedtHerunter => "Version " + flow.Manifest?.Version + " wird geladen ...",
+        UpdateStage.Bereit => "Version " + flow.Manifest?.Version + " bereit zur Installation",
+        UpdateStage.Fehler => "Fehlgeschlagen: " + flow.Fehler,
+        _ => null,
+    };
 
     private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
     {

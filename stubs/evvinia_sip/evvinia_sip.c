@@ -53,7 +53,7 @@ struct cred {
 
 struct account {
 	int id;
-	char *id_uri, *registrar, *proxy, *user, *params;
+	char *id_uri, *registrar, *proxy, *params;
 	char cuser[80];
 	int transport, expires;
 	struct cred *cred;
@@ -302,7 +302,7 @@ static int do_register(struct account *acc)
 	const char *routev[1] = { acc->proxy };
 	struct sipreg *reg = NULL;
 	char cuser[sizeof(acc->cuser)];
-	snprintf(cuser, sizeof(cuser), "%s-%u", acc->user, ++n);
+	snprintf(cuser, sizeof(cuser), "%s-%u", acc->cred->user, ++n);
 	int err = sipreg_register(&reg, g.sip, acc->registrar, acc->id_uri, NULL, acc->id_uri, (uint32_t)acc->expires,
 				  cuser, routev, acc->proxy ? 1 : 0, 0, auth_handler, acc->cred, true, reg_resp, acc,
 				  acc->params, NULL);
@@ -358,7 +358,6 @@ static int job_account_add(void *arg)
 	acc->id_uri = copy(cfg->id_uri);
 	acc->registrar = copy(cfg->registrar_uri);
 	acc->proxy = copy(cfg->proxy_uri);
-	acc->user = copy(cfg->auth_user);
 	if (!(acc->cred = mem_zalloc(sizeof(*acc->cred), cred_destructor))) return E_INTERNAL;
 	g.creds++;
 	acc->cred->user = copy(cfg->auth_user);
@@ -382,7 +381,7 @@ static void account_free(struct account *acc)
 {
 	unregister(acc);
 	acc->cred = mem_deref(acc->cred);
-	free(acc->id_uri); free(acc->registrar); free(acc->proxy); free(acc->user); free(acc->params);
+	free(acc->id_uri); free(acc->registrar); free(acc->proxy); free(acc->params);
 	memset(acc, 0, sizeof(*acc));
 }
 
@@ -499,7 +498,7 @@ static void conn_handler(const struct sip_msg *msg, void *arg)
 	}
 	c->remote_hold = sdp_holds(msg);
 	re_snprintf(c->remote_uri, sizeof(c->remote_uri), "%r", &msg->from.auri);
-	if (sipsess_accept(&c->sess, g.sock, msg, 180, "Ringing", acc->user, "application/sdp", NULL,
+	if (sipsess_accept(&c->sess, g.sock, msg, 180, "Ringing", acc->cred->user, "application/sdp", NULL,
 			   auth_handler, acc->cred, true, offer_handler, answer_handler, estab_handler, info_handler,
 			   refer_handler, close_handler, c, NULL)) {
 		(void)sip_treply(NULL, g.sip, msg, 500, "Server Internal Error");
@@ -533,7 +532,7 @@ static int job_call_make(void *arg)
 	snprintf(c->remote_uri, sizeof(c->remote_uri), "%s", a->s);
 	const char *routev[1] = { acc->proxy };
 	struct mbuf *desc = sdp(c);
-	int err = sipsess_connect(&c->sess, g.sock, a->s, NULL, acc->id_uri, acc->user, routev, acc->proxy ? 1 : 0,
+	int err = sipsess_connect(&c->sess, g.sock, a->s, NULL, acc->id_uri, acc->cred->user, routev, acc->proxy ? 1 : 0,
 				  "application/sdp", desc, auth_handler, acc->cred, true, offer_handler, answer_handler,
 				  progress_handler, estab_handler, info_handler, refer_handler, close_handler, c,
 				  "%s", hdrs);
@@ -649,7 +648,7 @@ static void refer_close(int err, const struct sip_msg *msg, const struct sipeven
 static int refer(struct call *c, const char *refer_to)
 {
 	c->refer = mem_deref(c->refer);
-	return sipevent_drefer(&c->refer, g.evsock, sipsess_dialog(c->sess), c->acc ? c->acc->user : "",
+	return sipevent_drefer(&c->refer, g.evsock, sipsess_dialog(c->sess), c->acc ? c->acc->cred->user : "",
 			       auth_handler, c->acc ? c->acc->cred : NULL, true, refer_notify, refer_close, c,
 			       "Refer-To: <%s>\r\nReferred-By: <%s>\r\n", refer_to, c->acc ? c->acc->id_uri : "");
 }

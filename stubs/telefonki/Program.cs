@@ -186,10 +186,11 @@ public sealed class Cloud
             }
             JsonObject? owner;
             string? session;
+            var refreshToken = (string?)b["refresh_token"] ?? "";
             lock (_lock)
             {
-                _refresh.Remove((string?)b["refresh_token"] ?? "", out owner);
-                _sessions.Remove((string?)b["refresh_token"] ?? "", out session);
+                _refresh.Remove(refreshToken, out owner);
+                _sessions.Remove(refreshToken, out session);
             }
             return owner is not null ? Session(owner, session) : J(new JsonObject { ["msg"] = "Refresh-Token ungueltig" }, 400);
         });

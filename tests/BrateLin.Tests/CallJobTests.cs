@@ -231,7 +231,7 @@ public sealed class CallJobTests(FarEnds far) : IClassFixture<FarEnds>, IAsyncLi
     /// <summary>Far end 22 calls the phone once it has registered anew, and the phone declines.</summary>
     async Task ReachedAfterRegistering(int registrierungenVorher)
     {
-        await Until(() => Phone.Log.Count(l => l.Contains("Registriert als")) > registrierungenVorher && Phone.Registration.IsRegistered);
+        await Until(() => Registriert > registrierungenVorher && Phone.Registration.IsRegistered);
         B22.Forget();
         await B22.Command("dial", An21);
         await Until(() => Phone.RingingCall is not null);
@@ -240,7 +240,9 @@ public sealed class CallJobTests(FarEnds far) : IClassFixture<FarEnds>, IAsyncLi
         await Until(() => Phone.Calls.Count == 0);
     }
 
-    Task<int> Registrierungen() => _ui.Get(() => Phone.Log.Count(l => l.Contains("Registriert als")));
+    int Registriert => Phone.Log.Count(l => l.Contains("Registriert als"));
+
+    Task<int> Registrierungen() => _ui.Get(() => Registriert);
 
     [Fact]
     public async Task StandbyWakeAndNetworkChangeRegisterAgain()

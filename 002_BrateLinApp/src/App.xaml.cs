@@ -66,7 +66,7 @@ public partial class App : Microsoft.UI.Xaml.Application
 
         // Folgestarts der einzigen Instanz laufen hierher (18996)
         AppInstance.GetCurrent().Activated += (_, e)
-            => services.Dispatch(() => HandleActivation(e));
+            => services?.Dispatch(() => HandleActivation(e));
 
         // Services start before the launch activation is processed, so a launching toast reaches a
         // phone that has already been started.

@@ -41,6 +41,10 @@ public class AccountJobTests
 
         var engine = new FakeEngine();
         var p = new Phone(cloud, engine, secure: vorher.Secure);
+        // A token provider that fails once, as on a network error, is followed by another attempt.
+        var provider = p.Realtime.AccessTokenProvider!;
+        var versuche = 0;
+        p.Realtime.AccessTokenProvider = () => ++versuche == 1 ? throw new HttpRequestException() : provider();
         p.Softphone.Start();
 
         Assert.True(engine.IsRunning);
@@ -118,6 +122,16 @@ public class AccountJobTests
         var neu = new Phone(cloud, new FakeEngine(), p.Cache, p.Secure);
         Assert.Equal(3, neu.Kontakte.Kontakte.Count);
         Assert.False(neu.Kontakte.IstVeraltet);
+
+        // A user who signs in while the previous user's load is running gets a load of their own.
+        var tor = new KontaktTor();
+        var wechsel = new Phone(cloud, new FakeEngine(), http: new HttpClient(tor));
+        await wechsel.Account.SignInAsync(CloudHost.Anna, CloudHost.AnnaPasswort);
+        await wechsel.Account.SignOutAsync();
+        await wechsel.Account.SignInAsync("bernd@example.org", "bernd-passwort");
+        tor.Offen.SetResult();
+        await Phone.Eventually(() => wechsel.Kontakte.AktualisiertAm is not null);
+        Assert.Empty(wechsel.Kontakte.Kontakte);
     }
 
     [Fact]

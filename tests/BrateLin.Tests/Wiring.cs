@@ -69,12 +69,12 @@ sealed class Phone
     public readonly Softphone Softphone;
     public bool Sichtbar = true;
 
-    public Phone(CloudHost cloud, ISipEngine engine, MemoryStore? cache = null, MemoryStore? secure = null)
+    public Phone(CloudHost cloud, ISipEngine engine, MemoryStore? cache = null, MemoryStore? secure = null, HttpClient? http = null)
     {
         Engine = engine;
         Cache = cache ?? new MemoryStore();
         Secure = secure ?? Secure;
-        Account = new TelefonKiAccount(new TelefonKiClient(new TelefonKiConfig(cloud.Url, CloudHost.AnonKey), cloud.Http), Secure, new TestDevice());
+        Account = new TelefonKiAccount(new TelefonKiClient(new TelefonKiConfig(cloud.Url, CloudHost.AnonKey), http ?? cloud.Http), Secure, new TestDevice());
         Realtime = new TelefonKiRealtime(() => Account.RealtimeUrl);
         Waehlauftraege = new WaehlauftragManager(Account, Realtime) { IstAktiv = () => Sichtbar };
         Kontakte = new Kontaktbuch(Account, Cache);
@@ -93,6 +93,19 @@ sealed class Phone
             if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in time");
             await Task.Delay(20);
         }
+    }
+}
+
+/// <summary>Holds the answers to contact loads until the test opens it.</summary>
+sealed class KontaktTor() : DelegatingHandler(new HttpClientHandler())
+{
+    public readonly TaskCompletionSource Offen = new();
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        var antwort = await base.SendAsync(request, ct);
+        if (request.RequestUri!.AbsolutePath.EndsWith("/contacts")) await Offen.Task;
+        return antwort;
     }
 }
 

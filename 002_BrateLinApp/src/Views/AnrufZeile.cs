@@ -55,8 +55,8 @@ public sealed class AnrufZeile
         Glyph = eintrag.Art switch
         {
             AnrufArt.Eingehend    => "\uE8AD",
-            AnrufArt.Verpasst     => "\uE8AB",
-            AnrufArt.Ausgehend    => "\uE8AD",
+            AnrufArt.Verpasst     => "\uE8AD",
+            AnrufArt.Ausgehend    => "\uE8AB",
             AnrufArt.Abgewiesen   => "\uE7BA",
             _                     => "\uE717", // Telefon
         };

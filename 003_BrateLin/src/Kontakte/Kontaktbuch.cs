@@ -61,7 +61,8 @@ public sealed class Kontaktbuch
     /// </summary>
     private string? _nutzer;
     /// <summary>
-    /// Kept so that repeated refresh requests share one running load.
+    /// Kept so that repeated refresh requests share one running load; Leeren lets go of it, so the
+    /// next user's load is a new one.
     /// </summary>
     private Task? _laufend;
 
@@ -136,6 +137,7 @@ public sealed class Kontaktbuch
         Zustand = KontaktbuchZustand.Laedt;
         Fehler = null;
         Changed?.Invoke();
+        var fuer = _account.Session?.UserId;
         try
         {
             var zeilen = new List<Zeile>();
@@ -154,8 +156,10 @@ public sealed class Kontaktbuch
                 if (seite.Count < Seitengroesse) break;
             }
             // The session is checked again after the fetch: if the user signed out meanwhile, the
-            // rows are discarded and the book is cleared.
+            // rows are discarded and the book is cleared; if another user signed in, the rows are
+            // discarded and that user's own load fills the book.
             if (_account.Session is not { UserId: { } nutzer }) { Leeren(); return; }
+            if (!string.Equals(nutzer, fuer, StringComparison.Ordinal)) return;
             _nutzer = nutzer;
             Uebernehmen(zeilen.Select(z => z.ZuKontakt()).ToList(), _time.GetUtcNow());
             Zustand = KontaktbuchZustand.Bereit;
@@ -180,6 +184,7 @@ public sealed class Kontaktbuch
     public void Leeren()
     {
         _nutzer = null;
+        _laufend = null;
         _kontakte = new();
         _nachNummer.Clear();
         AktualisiertAm = null;

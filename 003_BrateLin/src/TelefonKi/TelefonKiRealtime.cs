@@ -212,11 +212,19 @@ public sealed class TelefonKiRealtime
             return;
         }
 
-        // The provider's token replaces the stored one before joining; null closes the attempt and
-        // retries after the current backoff delay.
+        // The provider's token replaces the stored one before joining; null, or a provider that
+        // throws, closes the attempt and retries after the current backoff delay.
         if (AccessTokenProvider is { } provider)
         {
-            var token = await provider().ConfigureAwait(true);
+            string? token;
+            try
+            {
+                token = await provider().ConfigureAwait(true);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                token = null;
+            }
             if (ct.IsCancellationRequested || !ReferenceEquals(_socket, socket))
             {
                 return;

@@ -584,9 +584,9 @@ public sealed class Softphone
         else if (_accId is { } accId && Registration is not RegistrationState.Registering)
         {
             // A registration is triggered only if none is in flight, so a second job does not send
-            // another request.
-            TryEngine(() => _engine.SetRegistration(accId, true));
-            Registration = RegistrationState.RegisteringState;
+            // another request; a refused request is logged and leaves the state as it was.
+            if (TryEngine(() => _engine.SetRegistration(accId, true), operation: "Registrierung"))
+                Registration = RegistrationState.RegisteringState;
         }
 
         AddLog($"Waehlauftrag wartet auf Registrierung (bis {(int)WaehlauftragRegistrierungTimeout.TotalSeconds} s)");
@@ -679,7 +679,7 @@ public sealed class Softphone
         // Register has since replaced the account id.
         if (_wartendeWaehlauftraege.Count == 0 || _engine.IsSuspended || _accId != accId) return;
 
-        TryEngine(() => _engine.SetRegistration(accId, true));
+        if (!TryEngine(() => _engine.SetRegistration(accId, true), operation: "Waehlauftrag: Registrierung")) return;
         Registration = RegistrationState.RegisteringState;
         AddLog("Waehlauftrag: Registrierung erneut angestossen");
         Notify();

@@ -88,7 +88,7 @@ public sealed class UpdateChecker
             Log("Update-Pruefung fehlgeschlagen: " + e.Message);
             return null;
         }
-        catch (TaskCanceledException)
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             LastError = "Zeitueberschreitung";
             Log("Update-Pruefung: Zeitueberschreitung");
@@ -118,8 +118,9 @@ public sealed class UpdateChecker
         {
             if (!manifest.MatchesHash(read))
             {
-                // On a mismatch the partial file is deleted and an existing target stays
+                // On a mismatch the partial file is closed and deleted and an existing target stays
                 // untouched.
+                await read.DisposeAsync().ConfigureAwait(false);
                 File.Delete(tmp);
                 throw new UpdateException("Pruefsumme des Installers stimmt nicht - Download verworfen.");
             }

@@ -66,7 +66,7 @@ namespace BrateLin.Update
             ParseVersion(Version) is not null
             && Uri.TryCreate(DownloadUrl, UriKind.Absolute, out var uri)
             && uri.Scheme == Uri.UriSchemeHttps
-            && Sha256.Length == 64 && Sha256.All(Uri.IsHexDigit);
+            && Sha256?.Length == 64 && Sha256.All(Uri.IsHexDigit);
 
         /// <summary>Dateiname aus der URL; Fallback fuer URL ohne Dateinamen.</summary>
         public string FileName =>

@@ -221,7 +221,7 @@ public sealed class TelefonKiRealtime
             {
                 token = await provider().ConfigureAwait(true);
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception)
             {
                 token = null;
             }

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native SIP library evvinia_sip, which we do not have: the C entry points that
- * 001_BrateLinInterop/src/NativeMethods.cs declares, doing the SIP work on libre (Debian's
+ * BrateLinInterop/src/NativeMethods.cs declares, doing the SIP work on libre (Debian's
  * libre-dev 1.1.0). One thread runs re_main; every tsip_* call is handed to it through an mqueue
  * and waits for its result. Accounts register with digest auth through sipreg, calls are sipsess
  * sessions (hold by re-INVITE with a=sendonly, DTMF by INFO application/dtmf-relay, transfer by

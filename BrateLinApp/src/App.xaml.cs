@@ -112,7 +112,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         if (e.Kind == ExtendedActivationKind.Launch
             && e.Data is Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs launch
             && launch.Arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                   .Contains("--quit", StringComparer.Ordinal))
+                   .Contains(Program.QuitArgument, StringComparer.Ordinal))
         {
             // Waehrend eines Gespraechs wird das Beenden abgelehnt
             QuitRequestedExternally();

@@ -96,7 +96,7 @@ public sealed record Kontakt
         // that missed the name and company checks returns false.
         var ziffern = new string(teil.Where(ch => char.IsDigit(ch) || ch == '+').ToArray());
         if (ziffern.Length == 0) return false;
-        var kanon = Rufnummer.Kanonisch(ziffern, "49");
+        var kanon = Rufnummer.Kanonisch(ziffern, Rufnummer.StandardLand);
         foreach (var r in Rufnummern)
         {
             var nummer = new string(r.Nummer.Where(ch => char.IsDigit(ch) || ch == '+').ToArray());

@@ -64,7 +64,7 @@ public static class Rufnummer
             return national.Length == 0 ? null : "+" + land + national;
         }
         // "12345" stays "12345".
-        if (num.Length <= 6) return num; // Nebenstellen
+        if (num.Length <= MaxNebenstelle) return num; // Nebenstellen
         // "492115550123" has 12 digits (at least 9), so it becomes "+492115550123"; "4921155" has
         // only 7 and falls through to "+494921155".
         if (num.StartsWith(land, StringComparison.Ordinal) && num.Length >= land.Length + 7)

@@ -277,7 +277,7 @@ public sealed class Softphone
     /// refused.
     /// </summary>
     public bool CanStartSecondCall =>
-        _calls.Count < 2 && Registration.IsRegistered && RingingCall is null && _calls.All(c => c.IsConnected);
+        _calls.Count < MaxCalls && Registration.IsRegistered && RingingCall is null && _calls.All(c => c.IsConnected);
 
     public ActiveCall? CallWith(int id) => _calls.FirstOrDefault(c => c.Id == id);
 
@@ -854,7 +854,7 @@ public sealed class Softphone
         // The job header is added only for job-started calls, and the CLI header only when an
         // outgoing number is given.
         if (auftragId is { } id2) headers.Add("X-Evvinia-Waehlauftrag: " + Waehlauftrag.Waehlauftrag.IdText(id2));
-        if (freieNummer is not null) headers.Add("X-Evvinia-CLI: " + freieNummer);
+        if (freieNummer is not null) headers.Add(Telefonie.AusgehendeRufnummer.SipHeader + ": " + freieNummer);
 
         int callId;
         try
@@ -1174,7 +1174,7 @@ public sealed class Softphone
         // only IncomingRinging.
         if (_calls.Count == 1)
         {
-            _ringtone.Play(ringtone ?? "standard");
+            _ringtone.Play(ringtone ?? Klingelton.Standard);
             _ringingFor = incoming.Id;
             InCallChanged?.Invoke(true);
         }

@@ -29,7 +29,7 @@ public sealed class AnrufZeile
         {
             // If canonical formatting yields null or an empty string, the raw number is shown
             // instead.
-            var f = Rufnummer.Anzeige(Rufnummer.Kanonisch(eintrag.Nummer, "49"));
+            var f = Rufnummer.Anzeige(Rufnummer.Kanonisch(eintrag.Nummer, Rufnummer.StandardLand));
             teile.Add(f is { Length: > 0 } ? f : eintrag.Nummer);
         }
         if (eintrag.Dauer > 0)

@@ -116,7 +116,7 @@ internal sealed partial class CallView : UserControl
         var ini = Avatare.Initialen(kontakt?.Anzeigename ?? call.KontaktName);
 
         NameText.Text = name;
-        var roh = Rufnummer.Kanonisch(call.Handle, "49");
+        var roh = Rufnummer.Kanonisch(call.Handle, Rufnummer.StandardLand);
         var anzeige = Rufnummer.Anzeige(roh);
         // If formatting gives an empty string, the raw handle is shown instead.
         HandleText.Text = anzeige.Length == 0 ? call.Handle : anzeige;

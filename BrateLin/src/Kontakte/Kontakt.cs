@@ -102,7 +102,7 @@ public sealed record Kontakt
             var nummer = new string(r.Nummer.Where(ch => char.IsDigit(ch) || ch == '+').ToArray());
             // This matches the raw digits of each stored number, before any canonical comparison.
             if (nummer.Contains(ziffern, StringComparison.Ordinal)) return true;
-            if (kanon is not null && r.Kanonisch is { } k2 && k2.Contains(kanon, StringComparison.Ordinal)) return true;
+            if (kanon is not null && r.Kanonisch is { } nummerKanon && nummerKanon.Contains(kanon, StringComparison.Ordinal)) return true;
         }
         return false;
     }

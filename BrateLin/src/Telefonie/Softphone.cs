@@ -853,7 +853,7 @@ public sealed class Softphone
         var headers = new List<string>();
         // The job header is added only for job-started calls, and the CLI header only when an
         // outgoing number is given.
-        if (auftragId is { } id2) headers.Add("X-Evvinia-Waehlauftrag: " + Waehlauftrag.Waehlauftrag.IdText(id2));
+        if (auftragId is { } kopfAuftragId) headers.Add("X-Evvinia-Waehlauftrag: " + Waehlauftrag.Waehlauftrag.IdText(kopfAuftragId));
         if (freieNummer is not null) headers.Add(Telefonie.AusgehendeRufnummer.SipHeader + ": " + freieNummer);
 
         int callId;
@@ -867,7 +867,7 @@ public sealed class Softphone
         catch (SipEngineException e)
         {
             AddLog("Anruf konnte nicht gestartet werden: " + e.Message);
-            if (auftragId is { } id3) StartCallFailed(id3, e.Message);
+            if (auftragId is { } fehlgeschlagenId) StartCallFailed(fehlgeschlagenId, e.Message);
 
             // Das gehaltene Gespraech wieder aufnehmen
             if (held is not null && TryEngine(() => _engine.Unhold(held.Id), operation: "Halten aufheben"))
@@ -882,13 +882,13 @@ public sealed class Softphone
         // call.
         _calls.Add(NeuesGespraech(callId, remoteUri, CallState.Calling, incoming: false));
         var teile = new List<string>();
-        if (auftragId is { } id4)
+        if (auftragId is { } gestartetId)
         {
             // The call id is linked to the job for WaehlauftragBeendet, and the prefill for this
             // job is consumed.
-            _auftragByCall[callId] = id4;
-            Waehlauftraege.Gestartet(id4);
-            if (WaehlauftragVorbelegung?.Auftrag.Id == id4) WaehlauftragVorbelegung = null;
+            _auftragByCall[callId] = gestartetId;
+            Waehlauftraege.Gestartet(gestartetId);
+            if (WaehlauftragVorbelegung?.Auftrag.Id == gestartetId) WaehlauftragVorbelegung = null;
             teile.Add("Waehlauftrag");
         }
 

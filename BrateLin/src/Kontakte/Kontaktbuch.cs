@@ -12,7 +12,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BrateLin.Abstractions;
 using BrateLin.TelefonKi;
-using StringComparer=System.StringComparer;
 
 namespace BrateLin.Kontakte;
 

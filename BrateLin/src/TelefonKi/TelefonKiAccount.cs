@@ -11,7 +11,6 @@
  */
 using System.Text.Json;
 using BrateLin.Abstractions;
-using SoftphoneProvisioning = BrateLin.TelefonKi.SoftphoneProvisioning;
 using BrateLin.Sip;
 
 namespace BrateLin.TelefonKi;

@@ -64,7 +64,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             if (e.WindowActivationState != WindowActivationState.Deactivated) services.Phone.Waehlauftraege.AktivGeworden();
         };
 
-        // Folgestarts der einzigen Instanz laufen hierher (18996)
+        // Folgestarts der einzigen Instanz laufen hierher
         AppInstance.GetCurrent().Activated += (_, e)
             => services?.Dispatch(() => HandleActivation(e));
 
@@ -129,7 +129,7 @@ public partial class App : Microsoft.UI.Xaml.Application
         var svc = services;
         // With at least one call listed, the request is dropped and the app keeps running; nothing
         // is reported back to the requester.
-        if (svc != null && svc.Phone.Calls.Count > 0)         // 18750, 18754
+        if (svc != null && svc.Phone.Calls.Count > 0)
         {
             svc.Phone.AddLog("Beenden angefordert (Installer) - abgelehnt, Gespraech aktiv");
             StartupLog.Info("--quit abgelehnt: Gespraech aktiv");
@@ -157,7 +157,7 @@ public partial class App : Microsoft.UI.Xaml.Application
             Thread.Sleep(TimeSpan.FromSeconds(8));
             StartupLog.Info("Beenden haengt - Prozess wird hart beendet");
             // Muss vom Aufruf kommen: ein geerbter Code 1 liesse den
-            // Statusbefehl des Installers falsch melden (18986)
+            // Statusbefehl des Installers falsch melden
             Environment.Exit(code);
         }) { IsBackground = true, Name = "quit-watchdog" }.Start();
 

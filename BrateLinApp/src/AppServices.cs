@@ -145,11 +145,11 @@ sealed class AppServices : IDisposable
         };
         // Contacts and the call list share one cache store.
         var kontaktCache = new JsonCacheStore();
-        Kontakte = new Kontaktbuch(Account, kontaktCache);                       // 18455
-        Anrufliste = new Anrufliste(kontaktCache, Account);                      // 16280 / 16281 / 16298
+        Kontakte = new Kontaktbuch(Account, kontaktCache);
+        Anrufliste = new Anrufliste(kontaktCache, Account);
         // The engine receives Dispatch so its callbacks are queued onto the UI thread.
         Engine = new SipEngine(Dispatch);
-        Notifier = new ToastNotifier();                                   // 18968
+        Notifier = new ToastNotifier();
         Ringtone = new RingtonePlayer();
         Phone = new Telefonie.Softphone(Engine, new SipSettingsStore(Secure, Settings),
             Account, waehlauftraege, Notifier, Ringtone, Device,

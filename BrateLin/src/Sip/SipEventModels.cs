@@ -33,7 +33,7 @@ public sealed record IncomingCallEvent : SipEvent
 }
 
 /// <summary>
-/// Serializes <see cref="CallState"/> as the UPPERCASE wire names sip-runner emits.
+/// Serializes <see cref="CallState"/> as the UPPERCASE wire names evvinia_sip emits.
 /// </summary>
 internal sealed class CallStateConverter : JsonConverter<CallState>
 {

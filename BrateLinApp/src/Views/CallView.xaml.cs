@@ -116,8 +116,8 @@ internal sealed partial class CallView : UserControl
         var ini = Avatare.Initialen(kontakt?.Anzeigename ?? call.KontaktName);
 
         NameText.Text = name;
-        var roh = Rufnummer.Kanonisch(call.Handle, Rufnummer.StandardLand);
-        var anzeige = Rufnummer.Anzeige(roh);
+        var kanonisch = Rufnummer.Kanonisch(call.Handle, Rufnummer.StandardLand);
+        var anzeige = Rufnummer.Anzeige(kanonisch);
         // If formatting gives an empty string, the raw handle is shown instead.
         HandleText.Text = anzeige.Length == 0 ? call.Handle : anzeige;
         // The number line is hidden when the display name already is the handle, so the same text

@@ -16,13 +16,13 @@ public sealed class KontaktEintrag
     {
         Kontakt = kontakt;
         Name = kontakt.Anzeigename;
-        var raw = kontakt.Hauptrufnummer is null
+        var formatiert = kontakt.Hauptrufnummer is null
             ? ""
             : Rufnummer.Anzeige(kontakt.Hauptrufnummer.Kanonisch);
         // Second line priority: subtitle, then the formatted main number, then its raw Nummer,
         // then "keine Rufnummer"; with no subtitle and a formatted number of "", the raw number is
         // shown.
-        Zweitzeile = kontakt.Untertitel ?? (raw.Length > 0 ? raw : kontakt.Hauptrufnummer?.Nummer ?? "keine Rufnummer");
+        Zweitzeile = kontakt.Untertitel ?? (formatiert.Length > 0 ? formatiert : kontakt.Hauptrufnummer?.Nummer ?? "keine Rufnummer");
         Initialen = Avatare.Initialen(Name);
         // The avatar colour comes from the display name, the same source used for the initials.
         AvatarPinsel = Avatare.Verlauf(Avatare.Farbe(Name));
